@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+using QuataLin.UI.Global;
+
+namespace QuataLin.UI
+{
+  public partial class ExpanderGrid : UserControl
+  {
+  }
+}

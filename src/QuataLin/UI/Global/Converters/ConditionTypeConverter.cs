@@ -1,0 +1,49 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+using QuataLin.Service;
+
+namespace QuataLin.UI.Global.Converters
+{
+  public class ConditionTypeConverter : IValueConverter
+  {
+    /// <summary>
+    /// Maps a condition type to its display symbol. Null and unmapped members give an empty string.
+    /// </summary>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+      if (value == null)
+        return (object) string.Empty;
+      // Unboxing throws when the value is neither this enum nor its underlying integer.
+      switch ((XmlQueryConditionType) value)
+      {
+        case XmlQueryConditionType.Equal:
+          return (object) "x-q:=";
+        case XmlQueryConditionType.Like:
+          return (object) "x-q~";
+        case XmlQueryConditionType.Contain:
+          return (object) "x-q?";
+        case XmlQueryConditionType.BeginWith:
+          return (object) "x-q^";
+        case XmlQueryConditionType.EndWith:
+          return (object) "x-q$";
+        case XmlQueryConditionType.MatchPattern:
+          return (object) "x-q*";
+        case XmlQueryConditionType.InList:
+          return (object) "x-q∈";
+        case XmlQueryConditionType.Null:
+          return (object) "x-q∅";
+        default:
+          return (object) string.Empty;
+      }
+    }
+
+    /// <summary>
+    /// Returns an empty string whatever it is given.
+    /// </summary>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+      return (object) string.Empty;
+    }
+  }
+}

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Markup;
+
+namespace QuataLin.UI.Global.Converters
+{
+  public partial class MathConverter : MarkupExtension, IMultiValueConverter, IValueConverter
+  {
+    /// <summary>
+    /// Parsed expressions are cached per instance by their parameter text. Entries are never
+    /// removed.
+    /// </summary>
+    private Dictionary<string, MathConverter.IExpression> _cache = new Dictionary<string, MathConverter.IExpression>();
+
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+      // The single value becomes a one-element array, so both interfaces share one code path.
+      return this.Convert(new object[1]{ value }, targetType, parameter, culture);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+      throw new NotImplementedException();
+    }
+
+    /// <summary>
+    /// Any failure, such as a null parameter, division by zero, an overflowing int or long cast, or
+    /// an unsupported target type, goes to ProcessException and yields UnsetValue.
+    /// </summary>
+    public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+    {
+      try
+      {
+        decimal result = this._ParseMath(parameter.ToString()).GetValue(values);
+        if (targetType == typeof (decimal))
+          return (object) result;
+        if (targetType == typeof (string))
+          return (object) result.ToString();
+        // Casts truncate toward zero, so 7.9 becomes 7.
+        if (targetType == typeof (int))
+          return (object) (int) result;
+        if (targetType == typeof (double))
+          return (object) (double) result;
+        if (targetType == typeof (long))
+          return (object) (long) result;
+        throw new ArgumentException(string.Format("Unsupported return type : {0}, Supported types : decimal, string, int, long, double.", (object) targetType.FullName));
+      }
+      catch (Exception ex)
+      {
+        this.ProcessException(ex);
+      }
+      return (object) DependencyProperty.UnsetValue;
+    }
+
+    public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+    {
+      throw new NotImplementedException();
+    }
+
+    /// <summary>
+    /// Returns itself, so it can be used inline in XAML without declaring a resource.
+    /// </summary>
+    public override object ProvideValue(IServiceProvider serviceProvider)
+    {
+      return (object) this;
+    }
+
+    /// <summary>
+    /// Subclasses can override how failures are reported. This default writes the message to the
+    /// console.
+    /// </summary>
+    protected virtual void ProcessException(Exception ex)
+    {
+      Console.WriteLine(ex.Message);
+    }
+
+    private MathConverter.IExpression _ParseMath(string parensExpression)
+    {
+      MathConverter.IExpression node = (MathConverter.IExpression) null;
+      if (!this._cache.TryGetValue(parensExpression, out node))
+      {
+        node = new MathConverter.ExpressionParser().ParseMath(parensExpression);
+        this._cache[parensExpression] = node;
+      }
+      return node;
+    }
+
+    private interface IExpression
+    {
+      decimal GetValue(object[] values);
+    }
+
+    private sealed partial class NumericConstant : MathConverter.IExpression
+    {
+      private decimal _value;
+    }
+
+    private sealed partial class ConstantOperand : MathConverter.IExpression
+    {
+      private int _index;
+
+      public ConstantOperand(int index)
+      {
+        this._index = index;
+      }
+    }
+
+    private sealed partial class BinaryOperator : MathConverter.IExpression
+    {
+      private Func<decimal, decimal, decimal> _func;
+      private MathConverter.IExpression _left;
+      private MathConverter.IExpression _right;
+
+      /// <summary>
+      /// Only + - * / are accepted. Any other operator throws when the node is built. Arithmetic is
+      /// in decimal, which throws on overflow.
+      /// </summary>
+      public BinaryOperator(char op, MathConverter.IExpression left, MathConverter.IExpression right)
+      {
+        this._left = left;
+        this._right = right;
+        switch (op)
+        {
+          case '+':
+            this._func = (a, b) => a + b;
+            break;
+          case '-':
+            this._func = (a, b) => a - b;
+            break;
+          case '*':
+            this._func = (a, b) => a * b;
+            break;
+          case '/':
+            this._func = (a, b) => a / b;
+            break;
+          default:
+            throw new ArgumentException("Internal error. Unexpected operator: " + (object) op);
+        }
+      }
+    }
+
+    private sealed partial class GroupedExpression : MathConverter.IExpression
+    {
+      private MathConverter.IExpression _value;
+
+      public GroupedExpression(MathConverter.IExpression value)
+      {
+        this._value = value;
+      }
+    }
+
+    private sealed partial class ExpressionParser
+    {
+      private string _mathExpression;
+      private int _offset;
+    }
+  }
+}
