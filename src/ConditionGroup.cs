@@ -14,6 +14,13 @@ public sealed class ConditionGroup
     /// <summary>クエリ条件</summary>
     private List<QueryCondition> pQueryConditions;
 
+    /// <summary>コンストラクタ</summary>
+    public ConditionGroup()
+    {
+        this.pQueryConditionSets = new List<ConditionGroup>();
+        this.pQueryConditions = new List<QueryCondition>();
+    }
+
     /// <summary>クエリタイプを取得する</summary>
     /// <returns>クエリタイプ</returns>
     public XmlQueryConditionSetType GetSetType()
@@ -60,8 +67,8 @@ public sealed class ConditionGroup
     /// <returns>使用箇所のリスト</returns>
     public List<SchemaNode> CollectNodes()
     {
-        // A new ConditionGroup leaves both lists null, so GetConditions and GetChildren must be
-        // set before this or Evaluate is called.
+        // A new ConditionGroup starts both lists empty, so a group with no condition gives no
+        // node.
         List<SchemaNode> xmlStructures = new List<SchemaNode>();
         List<QueryCondition> queryConditions = this.GetConditions();
 
@@ -99,12 +106,12 @@ public sealed class ConditionGroup
             if (condition.GetConditionType() == XmlQueryConditionType.Null)
             {
                 Dictionary<int, string> dictionary = aData;
-                short? num = condition.GetNode().OptionalCode();
+                short? num = condition.GetNode().OptionalCode;
                 hitCheck = (dictionary.ContainsKey(num.Value) == false) ^ condition.IsNegated();
             }
-            else if (aData.ContainsKey(condition.GetNode().OptionalCode().Value))
+            else if (aData.ContainsKey(condition.GetNode().OptionalCode.Value))
             {
-                hitCheck = condition.Matches(aData[condition.GetNode().OptionalCode().Value]) ^ condition.IsNegated();
+                hitCheck = condition.Matches(aData[condition.GetNode().OptionalCode.Value]) ^ condition.IsNegated();
             }
             else
             {

@@ -6,7 +6,17 @@ using System;
 public sealed class ElementEventArgs : EventArgs
 {
     /// <summary>
-    /// This stays zero, since nothing in this type assigns it.
+    /// The node's total count when the event was raised.
     /// </summary>
     private int _value;
+
+    public ElementEventArgs(int value)
+    {
+        this._value = value;
+    }
+
+    public int GetPassedCount()
+    {
+        return this._value;
+    }
 }

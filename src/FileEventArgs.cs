@@ -12,6 +12,30 @@ public sealed partial class FileEventArgs : EventArgs
 
     private FileInfo file;
 
+    public FileEventArgs(FileInfo file, List<Dictionary<int, string>> rows)
+    {
+        this.file = file;
+        this.products = rows;
+    }
+
+    /// <summary>
+    /// An extracted record element as XML text.
+    /// </summary>
+    public FileEventArgs(string xml)
+    {
+        this.sql = xml;
+    }
+
+    public List<Dictionary<int, string>> GetRows()
+    {
+        return this.products;
+    }
+
+    public string GetXml()
+    {
+        return this.sql;
+    }
+
     public FileInfo File
     {
         get

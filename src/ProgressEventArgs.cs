@@ -11,6 +11,13 @@ internal sealed class ProgressEventArgs : EventArgs
 
     private FileInfo file;
 
+    public ProgressEventArgs(FileInfo file, int currentFileProgress, int totalProgress)
+    {
+        this.file = file;
+        this.currentFileProgress = currentFileProgress;
+        this.totalProgress = totalProgress;
+    }
+
     public int CurrentFileProgress
     {
         get

@@ -22,6 +22,22 @@ internal sealed partial class ProgressStream : Stream
         this.totalStepSize = (long)Math.Floor((double)stream.Length/100);
     }
 
+    /// <summary>
+    /// Same retry loop as ProgressTracker.AddHandler.
+    /// </summary>
+    public void AddHandler(EventHandler handler)
+    {
+        EventHandler current = this.progress;
+        EventHandler original;
+        do
+        {
+            original = current;
+            EventHandler combined = (EventHandler)Delegate.Combine(original, handler);
+            current = System.Threading.Interlocked.CompareExchange(ref this.progress, combined, original);
+        }
+        while (current != original);
+    }
+
     public override void Close()
     {
         this.stream.Close();

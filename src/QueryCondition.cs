@@ -134,6 +134,17 @@ public sealed partial class QueryCondition
         }
     }
 
+    /// <summary>コンストラクタ</summary>
+    /// <param name="aField">対象となる要素</param>
+    /// <param name="aQueryType">クエリタイプ</param>
+    /// <param name="aValue">条件値</param>
+    /// <param name="aNegated">Not条件</param>
+    public QueryCondition(SchemaNode aField, XmlQueryConditionType aQueryType, string aValue, bool aNegated)
+        : this(aField, aQueryType, aValue)
+    {
+        this.SetNegated(aNegated);
+    }
+
     /// <summary>条件を解析して判定する</summary>
     /// <param name="aData">対象値</param>
     /// <returns>条件に一致するか？</returns>

@@ -9,6 +9,30 @@ internal sealed class SchemaIssue
     private Exception _Error;
     private string _Summary;
 
+    public SchemaIssue(SchemaErrorType type, Exception error)
+    {
+        this.ErrorType = type;
+        this.Error = error;
+    }
+
+    public SchemaIssue(SchemaErrorType type, string summary)
+    {
+        this.ErrorType = type;
+        this.Summary = summary;
+    }
+
+    public SchemaIssue(SchemaErrorType type, FileInfo file, Exception error)
+        : this(type, error)
+    {
+        this.File = file;
+    }
+
+    public SchemaIssue(SchemaErrorType type, FileInfo file, string summary)
+        : this(type, summary)
+    {
+        this.File = file;
+    }
+
     public SchemaErrorType ErrorType
     {
         get { return this._ErrorType; }

@@ -17,6 +17,11 @@ internal sealed partial class SchemaLoader {
 	private SchemaNode keyValue;
 	private List<SchemaNode> pivotList;
 	private bool isCanceled;
+	public SchemaLoader() {
+		this.SetErrors(new List<SchemaIssue>());
+		this.SetProgress(new ProgressTracker());
+	}
+
 	public SchemaLoader(List<FileInfo> inFile) : this() {
 		this.fileList = inFile;
 		this.SetProgress(new ProgressTracker(this.fileList));
@@ -181,9 +186,9 @@ internal sealed partial class SchemaLoader {
 			if (keyValue.HasTag(elem.RefName.Name)) {
 				return;
 			}
-			keyValue.Tag(elem.RefName.Name);
+			keyValue.Tag = elem.RefName.Name;
 		} else {
-			keyValue.Tag(elem.QualifiedName.Name);
+			keyValue.Tag = elem.QualifiedName.Name;
 		}
 		XmlSchemaComplexType complexType = schemaType as XmlSchemaComplexType;
 		if (complexType != null) {
@@ -199,7 +204,7 @@ internal sealed partial class SchemaLoader {
 	private void XsdTypeParser(XmlSchemaComplexType elemType, SchemaNode outKV) {
 		// Simple or mixed content means the element can carry text.
 		if (elemType.ContentModel is XmlSchemaSimpleContent || elemType.IsMixed) {
-			outKV.IsOptional(true);
+			outKV.IsOptional = true;
 		}
 		// When HasLabel already reports this type name, attributes and content are skipped and the
 		// node stays childless.
@@ -207,7 +212,7 @@ internal sealed partial class SchemaLoader {
 			if (outKV.HasLabel(elemType.QualifiedName.Name)) {
 				return;
 			}
-			outKV.Label(elemType.QualifiedName.Name);
+			outKV.Label = elemType.QualifiedName.Name;
 		}
 		foreach (XmlSchemaAttribute info in elemType.AttributeUses.Values) {
 			SchemaNode keyValue = new SchemaNode(outKV, info.QualifiedName.Name, XmlStructureType.Attrib);
@@ -220,12 +225,12 @@ internal sealed partial class SchemaLoader {
 	}
 
 	private void XsdTypeParser(XmlSchemaSimpleType elemType, SchemaNode outKV) {
-		outKV.IsOptional(true);
+		outKV.IsOptional = true;
 		XmlSchemaSimpleTypeRestriction xss = elemType.Content as XmlSchemaSimpleTypeRestriction;
 		if (xss != null) {
 			// Only enumeration facets become allowed values; other facets are ignored, and a
 			// restriction without enumerations yields an empty list.
-			outKV.Values(Enumerable.ToList<string>(Enumerable.Select<XmlSchemaEnumerationFacet, string>(Enumerable.OfType<XmlSchemaEnumerationFacet>(xss.Facets), (XmlSchemaEnumerationFacet Elem) => Elem.Value)));
+			outKV.Values = Enumerable.ToList<string>(Enumerable.Select<XmlSchemaEnumerationFacet, string>(Enumerable.OfType<XmlSchemaEnumerationFacet>(xss.Facets), (XmlSchemaEnumerationFacet Elem) => Elem.Value));
 		}
 		// XmlSchemaSimpleTypeツリー作成
 	}
@@ -250,7 +255,7 @@ internal sealed partial class SchemaLoader {
 					state.owner = this;
 					state.stream = new ProgressStream(File.OpenRead(entry.File.FullName));
 					using (state.stream) {
-						state.stream.setCollbackAsync(new EventHandler(state.CallBackProgressReadStart));
+						state.stream.AddHandler(new EventHandler(state.CallBackProgressReadStart));
 						XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 						// Without this, a document with a DOCTYPE would throw.
 						xmlReaderSettings.DtdProcessing = DtdProcessing.Ignore;
@@ -302,11 +307,11 @@ internal sealed partial class SchemaLoader {
 		// existing root node.
 		SchemaLoader probe = new SchemaLoader();
 		probe.XmlElementRead(inXml, false, true);
-		if (this.GetRootNode().Name() == probe.GetRootNode().Name()) {
+		if (this.GetRootNode().Name == probe.GetRootNode().Name) {
 			this.XmlElementRead(inXml, true, false);
 			return;
 		}
-		this.GetErrors().Add(new SchemaIssue(SchemaErrorType.Warning, this.GetProgress().GetCurrentFile(), string.Format(StringTable.GetString("application_err_src_skip"), probe.GetRootNode().Name())));
+		this.GetErrors().Add(new SchemaIssue(SchemaErrorType.Warning, this.GetProgress().GetCurrentFile(), string.Format(StringTable.GetString("application_err_src_skip"), probe.GetRootNode().Name)));
 	}
 
 	/// <summary>
@@ -340,7 +345,7 @@ internal sealed partial class SchemaLoader {
 		}
 		if (inXml.NodeType == XmlNodeType.Text) {
 			keyValue.AddValue(inXml.Value);
-			keyValue.IsOptional(true);
+			keyValue.IsOptional = true;
 		}
 		this.XmlChildRead(inXml, keyValue);
 	}
@@ -356,7 +361,7 @@ internal sealed partial class SchemaLoader {
 			}
 			if (inXml.NodeType == XmlNodeType.Text) {
 				outKV.AddValue(inXml.Value);
-				outKV.IsOptional(true);
+				outKV.IsOptional = true;
 			}
 			if (inXml.NodeType == XmlNodeType.Element) {
 				this.XmlElementRead(inXml, outKV);
@@ -382,7 +387,7 @@ internal sealed partial class SchemaLoader {
 
 	private bool SearchRootNode(SchemaNode outKV) {
 		// 解析済みのSchemaツリーから、総数が最大のノードをルートノードと仮決めする。
-		return outKV.TotalCount() == Enumerable.Max<SchemaNode>(this.GetRootNodes(), (SchemaNode elm) => elm.TotalCount());
+		return outKV.TotalCount == Enumerable.Max<SchemaNode>(this.GetRootNodes(), (SchemaNode elm) => elm.TotalCount);
 	}
 
 	private sealed class FileEntry {
@@ -393,5 +398,9 @@ internal sealed partial class SchemaLoader {
 		public FileEntry entry;
 		public ProgressStream stream;
 		public SchemaLoader owner;
+
+		public void CallBackProgressReadStart(object sender, EventArgs e) {
+			this.owner.GetProgress().ReportProgress(this.entry.File, (int)Math.Floor((double)this.stream.Position / (double)this.stream.Length * 100));
+		}
 	}
 }

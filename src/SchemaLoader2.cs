@@ -20,7 +20,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         {
             // Any exception here is recorded as one error instead of being thrown. LoadSources
             // then does nothing while errors is non-empty.
-            this.InitCondition(datas, queryConditions);
+            this.InitializeElements(datas, queryConditions);
         }
         catch (Exception)
         {
@@ -38,7 +38,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         // The delegating constructor has already run, so any error it recorded is already in
         // errors when files are set.
         this.files = aFiles;
-        this.InitCondition(new ProgressTracker(aFiles));
+        this.SetProgressTracker(new ProgressTracker(aFiles));
     }
 
     /// <summary>コンストラクタ</summary>
@@ -49,7 +49,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         : this(datas, queryConditions)
     {
         this.xmlStrings = aFiles;
-        this.InitCondition(new ProgressTracker(aFiles));
+        this.SetProgressTracker(new ProgressTracker(aFiles));
     }
 
     /// <summary>参照すべき要素を渡す</summary>
@@ -70,7 +70,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         }
 
         // エンジンのパーセンテージ解析準備
-        this.ResetSearch(false);
+        this.SetCancelled(false);
 
         // ファイル数だけ回す
         if (this.files != null)
@@ -79,12 +79,12 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
             {
                 // Abort is checked before each file and again after each element move inside a
                 // document.
-                if (this.AbortCheck())
+                if (this.IsCancelled())
                 {
                     return;
                 }
                 // 処理中のファイル
-                this.XmlReaderSourceFilesConvert().SetCurrentFile(file);
+                this.GetProgressTracker().SetCurrentFile(file);
                 try
                 {
                     using (ProgressStream stream = new ProgressStream(File.OpenRead(file.FullName)))
@@ -106,7 +106,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
                     }
                     // Reported after the reader is disposed, so 100 is sent once the whole file
                     // has been read.
-                    this.XmlReaderSourceFilesConvert().ReportProgress(file, 100);
+                    this.GetProgressTracker().ReportProgress(file, 100);
                 }
                 catch (Exception exception)
                 {
@@ -123,7 +123,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         {
             foreach (string value in this.xmlStrings)
             {
-                if (this.AbortCheck())
+                if (this.IsCancelled())
                 {
                     return;
                 }
@@ -157,20 +157,20 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         this.current = new IndexedSchemaNode(new SchemaNode(string.Empty));
         // An unnamed parent holding the root element lets the first LocalName lookup start from
         // the root.
-        this.current.ElementChildren().Add(this.rootElement.Name(), this.rootElement);
+        this.current.ElementChildren.Add(this.rootElement.Name, this.rootElement);
 
         // XMLリーダーの大元の回し方。
         while (!aReader.EOF)
         {
             aReader.MoveToNextElement();
 
-            if (this.AbortCheck())
+            if (this.IsCancelled())
             {
                 return;
             }
 
             // 対象で無い場合
-            if (!this.current.ElementChildren().TryGetOrDefault(aReader.LocalName, out this.current, this.current))
+            if (!this.current.ElementChildren.TryGetOrDefault(aReader.LocalName, out this.current, this.current))
             {
                 aReader.Skip();
                 if (aReader.NodeType == XmlNodeType.Element)
@@ -183,7 +183,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
             {
                 // Attributes are read while the reader is still on the start tag, because reading
                 // content moves it off.
-                if (this.current.AttributeCount() > 0)
+                if (this.current.AttributeCount > 0)
                 {
                     // IDが無いならやる必要がない
                     // ※XML仕様では先にReadしない方が良いらしいが、回しにくいのでここで取る
@@ -195,7 +195,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
                 {
                     // ReadInnerXml consumes up to and past the end tag, so the level is left
                     // inside ReadItemAttributeInnerText rather than through the EndElement loop.
-                    if (this.current.OptionalCode().HasValue)
+                    if (this.current.OptionalCode.HasValue)
                     {
                         this.ReadItemAttributeInnerText(aReader);
                     }
@@ -223,7 +223,22 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
 
         // Rows still held when the document ends are filtered and handed on once more for the
         // file.
-        this.OnElementLoaded(this, new FileEventArgs(this.XmlReaderSourceFilesConvert().GetCurrentFile(), this.FilterRows(this.currentElement.GetRows())));
+        this.OnElementLoaded(this, new FileEventArgs(this.GetProgressTracker().GetCurrentFile(), this.FilterRows(this.currentElement.GetRows())));
+    }
+
+    /// <summary>ファイルの読み込み率を通知する</summary>
+    /// <param name="aFile">ファイル</param>
+    /// <param name="aStream">読み込み中のストリーム</param>
+    private void ReportStreamProgress(FileInfo aFile, ProgressStream aStream)
+    {
+        this.GetProgressTracker().ReportProgress(aFile, (int)Math.Floor((double)aStream.Position / (double)aStream.Length * 100));
+    }
+
+    /// <summary>次に読むXMLを1件だけにする（前のものと置き換える）</summary>
+    /// <param name="aXml">XML</param>
+    public void AddXmlContent(string aXml)
+    {
+        this.xmlStrings = new List<string>() { aXml };
     }
 
     /// <summary>XML参照階層を抜ける時の処理</summary>
@@ -231,13 +246,13 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
     {
         // Rows are handed on when the configured depth is left, so each unit reaches listeners
         // while the file is still being read.
-        if (this.current.Depth() == this.depth)
+        if (this.current.Depth == this.depth)
         {
             // 値を確定して
-            this.OnElementLoaded(this, new FileEventArgs(this.XmlReaderSourceFilesConvert().GetCurrentFile(), this.FilterRows(this.currentElement.GetRows())));
+            this.OnElementLoaded(this, new FileEventArgs(this.GetProgressTracker().GetCurrentFile(), this.FilterRows(this.currentElement.GetRows())));
         }
         // Owner is null above the unnamed top node, so CollectRows is skipped there.
-        this.current = this.current.Owner();
+        this.current = this.current.Owner;
         if (this.current != null)
         {
             this.current.CollectRows();
@@ -248,7 +263,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
     /// <param name="aReader">作業用XmlReader</param>
     private void ReadItemAttributeInnerText(System.Xml.XmlReader aReader)
     {
-        this.current.CodeValues().Add(this.current.OptionalCode().Value, aReader.ReadInnerXml());
+        this.current.CodeValues.Add(this.current.OptionalCode.Value, aReader.ReadInnerXml());
         this.OutputWork();
     }
 
@@ -259,11 +274,11 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         while (aReader.MoveToNextAttribute())
         {
             IndexedSchemaNode structure;
-            if (this.current.AttributeChildren().TryGetValue(aReader.LocalName, out structure))
+            if (this.current.AttributeChildren.TryGetValue(aReader.LocalName, out structure))
             {
                 // Attributes not in AttributeChildren are ignored. The code of each known
                 // attribute must have a value.
-                this.current.CodeValues().Add(structure.OptionalCode().Value, aReader.Value);
+                this.current.CodeValues.Add(structure.OptionalCode.Value, aReader.Value);
             }
         }
         // Returns to the element so that IsEmptyElement and ReadInnerXml apply to it, not to the

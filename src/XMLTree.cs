@@ -29,6 +29,60 @@ public partial class SchemaNode
     public event ChildAddedHandler ChildAdded;
     public event CountChangedHandler CountChanged;
 
+    public SchemaNode(string name)
+        : this(name, XmlStructureType.Unknown)
+    {
+    }
+
+    public SchemaNode(string name, XmlStructureType kind)
+        : this(null, name, kind)
+    {
+    }
+
+    /// <summary>
+    /// Value is the path: the parent's Value, the separator, then the name, an attribute's name
+    /// preceded by the attribute marker.
+    /// </summary>
+    public SchemaNode(SchemaNode parent, string name, XmlStructureType kind)
+    {
+        this.Children = new Dictionary<string, SchemaNode>();
+        this.Values = new List<string>();
+        this.Name = name;
+        this.Kind = kind;
+        this.Value = name;
+        if (parent == null)
+        {
+            return;
+        }
+        this.Parent = parent;
+        this.Depth = parent.Depth + 1;
+        this.Value = parent.Value + StringTable.GetString(-930155105)
+            + (kind == XmlStructureType.Attrib ? StringTable.GetString(-930155247) : string.Empty) + name;
+    }
+
+    public SchemaNode(SchemaNode node)
+    {
+        this._Parent = node._Parent;
+        this._Children = new Dictionary<string, SchemaNode>(node._Children);
+        this._OptionalCode = node._OptionalCode;
+        this._Kind = node._Kind;
+        this._Label = node._Label;
+        this._Tag = node._Tag;
+        this._IsOptional = node._IsOptional;
+        this._Name = node._Name;
+        this._Value = node._Value;
+        this._Depth = node._Depth;
+        this._IsRequired = node._IsRequired;
+        this._IsNillable = node._IsNillable;
+        this._MinOccurs = node._MinOccurs;
+        this._MaxOccurs = node._MaxOccurs;
+        this._Values = new List<string>(node._Values);
+        this._IsDirty = node._IsDirty;
+        this._AttributeCount = node._AttributeCount;
+        this._ElementCount = node._ElementCount;
+        this._TotalCount = node._TotalCount;
+    }
+
     public SchemaNode Parent
     {
         get { return _Parent; }
@@ -322,6 +376,28 @@ public partial class SchemaNode
         return this.Parent.HasTag(tag);
     }
 
+    public bool HasChildren()
+    {
+        return this.Children.Count > 0;
+    }
+
+    /// <summary>
+    /// The nodes from this node up to the given one, both counted; 0 when it is not an ancestor.
+    /// </summary>
+    public int NodeBetweenCount(SchemaNode value)
+    {
+        if (!this.HasAncestor(value))
+        {
+            return 0;
+        }
+        return this == value ? 1 : this.Parent.NodeBetweenCount(value) + 1;
+    }
+
+    public int GetIDCount()
+    {
+        return this.AttributeCount;
+    }
+
     public SchemaNode CloneAt(SchemaNode node)
     {
         SchemaNode c = this.Clone();
@@ -355,7 +431,7 @@ public partial class SchemaNode
         }
         // Drops the target parent's Value followed by a separator from this Value, making it
         // relative to the new location.
-        this.Value = this.Value.Replace(node.Parent.Value + StringTable.jh(-930155105), string.Empty);
+        this.Value = this.Value.Replace(node.Parent.Value + StringTable.GetString(-930155105), string.Empty);
         if (this.Parent == null)
         {
             return;
@@ -403,6 +479,12 @@ internal sealed partial class IndexedSchemaNode : SchemaNode
     private Dictionary<int, List<Dictionary<int, string>>> _RowGroups;
 
     private string _Fingerprint;
+
+    public IndexedSchemaNode(IndexedSchemaNode owner, SchemaNode node) :
+        this(node)
+    {
+        this.Owner = owner;
+    }
 
     public IndexedSchemaNode(SchemaNode xmlnode) :
         base(xmlnode)

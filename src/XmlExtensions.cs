@@ -124,10 +124,10 @@ internal static class XmlExtensions
     /// <returns>構造の先頭</returns>
     private static SchemaNode ParsePath(string aPath)
     {
-        // "a/b/c" gives a at depth 0, b at 1 and c at 2, each a child of the one before. Parts
+        // "a/b/c" (with the string-table separator for "/") gives a at depth 0, b at 1 and c at 2, each a child of the one before. Parts
         // starting with the string-table prefix become attributes with the prefix removed, and
         // they still act as parent for the parts that follow.
-        string[] parts = aPath.Split(new char[] { '/' });
+        string[] parts = aPath.Split(new string[] { StringTable.GetString(-930155105) }, StringSplitOptions.None);
         SchemaNode root = null;
         SchemaNode parent = null;
         SchemaNode node = null;
@@ -137,7 +137,7 @@ internal static class XmlExtensions
             if (root == null)
             {
                 root = new SchemaNode(part, XmlStructureType.Element);
-                root.Depth(depth);
+                root.Depth = depth;
                 parent = root;
             }
             else
@@ -145,12 +145,12 @@ internal static class XmlExtensions
                 if (part.StartsWith(StringTable.GetString(-930155247)))
                 {
                     node = new SchemaNode(parent, part.Replace(StringTable.GetString(-930155247), string.Empty), XmlStructureType.Attrib);
-                    node.Depth(depth);
+                    node.Depth = depth;
                 }
                 else
                 {
                     node = new SchemaNode(parent, part, XmlStructureType.Element);
-                    node.Depth(depth);
+                    node.Depth = depth;
                 }
                 parent.AddChild(node);
                 parent = node;
@@ -175,7 +175,7 @@ internal static class XmlExtensions
         SchemaNode structures = aXmlStructures[0];
 
         // 展開中かのフラグ
-        for (bool isInProgress = false; isInProgress == false && structures != null; structures = structures.Parent())
+        for (bool isInProgress = false; isInProgress == false && structures != null; structures = structures.Parent)
         {
             // 展開中チェック用
             isInProgress = true;

@@ -25,7 +25,7 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
             // attribute still join the tree.
             nodes.AddRange(xmlNodeList.Where(IsTextWithPending).Select(PreWhereSelectWithPending).ToList());
 
-            this.tableNode = XmlExtensions.BuildTree(nodes);
+            this.tableNode = XmlExtensions.SearchStructure(nodes);
 
             // A built node without a parent is reported as having no table element.
             if (this.tableNode.Parent == null)
@@ -53,13 +53,13 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
             if (this.typeInfo.CollectNodes().Count > 0)
             {
                 this.nestedLoader = new SchemaLoader2(new List<SchemaNode>(), this.typeInfo);
-                this.nestedLoader.ItemLoaded += new ItemLoadedHandler(this.OnXmlProduct);
+                this.nestedLoader.AddItemLoaded(new ItemLoadedHandler(this.OnXmlProduct));
             }
         }
         catch (Exception)
         {
             // Any setup failure becomes an error, and LoadAll then returns at once.
-            this.errors.Add(new SchemaIssue(SchemaErrorType.Error, StringTable.Get(-930154969)));
+            this.errors.Add(new SchemaIssue(SchemaErrorType.Error, StringTable.GetString(-930154969)));
         }
     }
     public XmlSchemaLoader(List<FileInfo> fileNames, List<SchemaNode> xmlNodeList, ConditionGroup conditions)
@@ -101,12 +101,12 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
                 {
                     using (ProgressStream fileStream = new ProgressStream(File.OpenRead(fileName.FullName)))
                     {
-                        fileStream.Progress += delegate(object s, EventArgs e)
+                        fileStream.AddHandler(delegate(object s, EventArgs e)
                         {
                             // Percent of this file read; for example, position 512 of 2048 gives
                             // 25.
                             this.GetProgressTracker().ReportProgress(fileName, (int)Math.Floor((double)fileStream.Position / (double)fileStream.Length * 100));
-                        };
+                        });
 
                         XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 
@@ -267,7 +267,7 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
     /// </summary>
     private void OnXmlProduct(object sender, FileEventArgs args)
     {
-        if (args.Products.Count > 0)
+        if (args.GetRows().Count > 0)
         {
             this.sendXmlProduct = true;
             this.nestedLoader.SetCancelled(true);

@@ -683,7 +683,7 @@ namespace QuataLin.UI.ViewModel
             this.textWriter.AutoFlush = false;
 
             // Query nodes
-            SchemaNode nodesToQuery = XmlExtensions.BuildTree(this.QueryNodesViewModel.QueryNodes.Select(s => s.NodeType == XmlStructureType.Element ? s.XmlStructureElement : s.XmlStructureElement.Parent).ToList());
+            SchemaNode nodesToQuery = XmlExtensions.SearchStructure(this.QueryNodesViewModel.QueryNodes.Select(s => s.NodeType == XmlStructureType.Element ? s.XmlStructureElement : s.XmlStructureElement.Parent).ToList());
             if (nodesToQuery != null)
                 this.ToolTipViewModel.ResultsType = "Extract " + nodesToQuery.Name + " element";
             else
@@ -740,7 +740,7 @@ namespace QuataLin.UI.ViewModel
 
                     this._xmlParser = new SchemaLoader2(fileList2, queryElementList, this.ConditionsViewModel.GetXmlConditionModel());
                     this._xmlParser.AddItemLoaded(new SchemaLoaderBase.ItemLoadedHandler(OnResultFound));
-                    this._xmlParser.GetProgress().AddHandler(new ProgressTracker.ProgressHandler(this.OnProgressCallBack));
+                    this._xmlParser.GetProgressTracker().AddHandler(new ProgressTracker.ProgressHandler(this.OnProgressCallBack));
                     this._xmlParser.LoadSources();
 
                     break;
@@ -756,7 +756,7 @@ namespace QuataLin.UI.ViewModel
 
                     this._xsdWriter = new XmlSchemaLoader(fileList3, queryElementList2, this.ConditionsViewModel.GetXmlConditionModel());
                     this._xsdWriter.AddItemLoaded(new SchemaLoaderBase.ItemLoadedHandler(OnExtractResultFound));
-                    this._xsdWriter.GetProgress().AddHandler(new ProgressTracker.ProgressHandler(this.OnProgressCallBack));
+                    this._xsdWriter.GetProgressTracker().AddHandler(new ProgressTracker.ProgressHandler(this.OnProgressCallBack));
                     this._xsdWriter.LoadAll();
 
                     break;
