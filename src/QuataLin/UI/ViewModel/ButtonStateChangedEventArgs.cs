@@ -18,6 +18,12 @@ public class ButtonStateChangedEventArgs : EventArgs
         private XmlQueryButtonState goToButtonState;
         private object param;
 
+        public ButtonStateChangedEventArgs(XmlQueryButtonState goToButtonState, object param)
+        {
+            this.SetGoToButtonState(goToButtonState);
+            this.SetParam(param);
+        }
+
         ///<summary>
         ///Current XmlQueryButtonState 
         ///</summary>

@@ -28,6 +28,18 @@ public class FileViewModel : ViewModelBase
         private static PropertyChangedEventArgs CurrentProgressChangeArgs;
         private SimpleCommand<object, object> deleteFileCommand;
 
+        /// <summary>
+        /// A file just opened is both loaded into the schema and requested for the query.
+        /// </summary>
+        public FileViewModel (FileInfo file)
+        {
+            this.file = file;
+            this.formatedlength = WriteSpaceInfo(file.Length, 1);
+            this.isSchemaLoaded = true;
+            this.isRequested = true;
+            this.deleteFileCommand = new SimpleCommand<object, object>(SetDeleteFileCommand);
+        }
+
         static FileViewModel ()
         {   
             FileChangeArgs = ObservableHelper.CreateArgs<FileViewModel>(x => x.File);

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using Cinch;
 using QuataLin.Service;
+using QuataLin.UI.Global;
 using System.Collections.ObjectModel;
 using MEFedMVVM.ViewModelLocator;
 using System.Windows;
@@ -73,7 +74,7 @@ namespace QuataLin.UI.ViewModel
                 // Only a real selection tells the conditions to unselect; the -1 sent by
                 // UnSelectQueryNodes does not, so the two lists don't keep clearing each other.
                 if (value != -1)
-                    Mediator.Instance.NotifyColleaguesAsync(MediatorMessages.UnselectConditions, true);
+                    Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.QueryNodeSelected, true);
 
                 selectedIndex = value;
                 NotifyPropertyChanged(SelectedIndeChangedEventArgs);
@@ -128,7 +129,7 @@ namespace QuataLin.UI.ViewModel
 
             // ClearNodes goes out only when the list has just become empty.
             if (QueryNodes.Count == 0)
-                Mediator.Instance.NotifyColleaguesAsync(MediatorMessages.ClearNodes, this);
+                Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.QueryNodesDeleted, this);
 
             HasNode = QueryNodes.Count > 0;
         }
@@ -151,7 +152,7 @@ namespace QuataLin.UI.ViewModel
 
             HasNode = QueryNodes.Count > 0;
             // Sent even when every leaf was already present.
-            Mediator.Instance.NotifyColleaguesAsync(MediatorMessages.SelectedQueryNodesChanged, this);
+            Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.QueryChanged, this);
         }
     }
 }

@@ -5,6 +5,7 @@ namespace QuataLin.UI.ViewModel
 
     // Importing Cinch library for MVVM support
     using Cinch;
+    using QuataLin.UI.Global;
 
     // Importing System classes for basic operations
     using System;
@@ -81,7 +82,7 @@ namespace QuataLin.UI.ViewModel
             {
                 // Listeners are told only when no valid licence was loaded, and the message is
                 // sent asynchronously.
-                Mediator.Instance.NotifyColleaguesAsync(Messages.ProductRegistrationInfoChanged, _registrationInfo);
+                Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.RegistrationChanged, _registrationInfo);
             }
 
             // If remaining days is 0, show registration code input
@@ -305,7 +306,7 @@ namespace QuataLin.UI.ViewModel
             // Setting ContinueTrial hides the registration view before the mediator moves to the
             // query page.
             ContinueTrial = true;
-            Mediator.Instance.NotifyColleaguesAsync(Messages.GotoQueryPage, true);
+            Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.ReadyToStart, true);
         }
 
         // Opens the online order page
@@ -340,8 +341,8 @@ namespace QuataLin.UI.ViewModel
                 IsValid = true;
                 // Listeners receive the new registration info before the request to go to the
                 // query page.
-                Mediator.Instance.NotifyColleaguesAsync(Messages.ProductRegistrationInfoChanged, _registrationInfo);
-                Mediator.Instance.NotifyColleaguesAsync(Messages.GotoQueryPage, true);
+                Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.RegistrationChanged, _registrationInfo);
+                Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.ReadyToStart, true);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using Cinch;
@@ -18,6 +19,29 @@ namespace QuataLin.UI.ViewModel
 		private XmlQueryConditionSetType conditionSetType;
 		static PropertyChangedEventArgs conditionSetTypePropertyChangedEventArgs = ObservableHelper.CreateArgs<XmlQueryConditionSetViewModel>(x => x.ConditionSetType);
 		#endregion
+
+		/// <summary>
+		/// A set holding one condition that was alone in its parent.
+		/// </summary>
+		public XmlQueryConditionSetViewModel(XmlQueryConditionSetViewModel parent, XmlQueryConditionViewModel condition)
+		{
+			ChangeConditionSetTypeCommand = new SimpleCommand<object, EventToCommandArgs>(OnChangeConditionSetTypeExecute);
+			Parent = parent;
+			condition.Parent = this;
+			Children = new ObservableCollection<TreeConditionViewModel>() { condition };
+			UpdateVisibility();
+		}
+
+		/// <summary>
+		/// An And set with one condition per leaf of a schema element dropped on the conditions.
+		/// </summary>
+		public XmlQueryConditionSetViewModel(XmlQueryConditionSetViewModel parent, XmlStructureElementViewModel element)
+		{
+			ChangeConditionSetTypeCommand = new SimpleCommand<object, EventToCommandArgs>(OnChangeConditionSetTypeExecute);
+			Parent = parent;
+			Children = new ObservableCollection<TreeConditionViewModel>(element.GetLeaves().Select(leaf => (TreeConditionViewModel)new XmlQueryConditionViewModel(this, leaf)));
+			UpdateVisibility();
+		}
 
 		#region Public Properties
 		public XmlQueryConditionSetType ConditionSetType
@@ -152,7 +176,7 @@ namespace QuataLin.UI.ViewModel
 			xqc.SetSetType(this.ConditionSetType);
 			xqc.SetChildren(Children.Where(x => x is XmlQueryConditionSetViewModel)
 											.Select(x => ((XmlQueryConditionSetViewModel)x).ToModel()).ToList());
-			xqc.SetChildren(Children.Where(x => x is XmlQueryConditionViewModel)
+			xqc.SetConditions(Children.Where(x => x is XmlQueryConditionViewModel)
 											 .Select(x => ((XmlQueryConditionViewModel)x).ToModel()).ToList());
 
 			return xqc;

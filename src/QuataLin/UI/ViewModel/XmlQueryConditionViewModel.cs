@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using Cinch;
@@ -25,6 +26,15 @@ namespace QuataLin.UI.ViewModel
 		static PropertyChangedEventArgs conditionValuePropertyChangedEventArgs = ObservableHelper.CreateArgs<XmlQueryConditionViewModel>(x => x.ConditionValue);
 
 		#endregion
+
+		public XmlQueryConditionViewModel(XmlQueryConditionSetViewModel parent, XmlStructureElementViewModel data)
+		{
+			RemoveConditionCommand = new SimpleCommand<object, EventToCommandArgs>(OnRemoveConditionExecute);
+			ChangeNegativeConditionCommand = new SimpleCommand<object, EventToCommandArgs>(OnChangeNegativeConditionExecute);
+			Parent = parent;
+			ConditionData = data;
+			Children = new ObservableCollection<TreeConditionViewModel>();
+		}
 
 		#region Public Properties
 		public XmlStructureElementViewModel ConditionData
@@ -74,6 +84,9 @@ namespace QuataLin.UI.ViewModel
 		}
 		private void OnRemoveConditionExecute(EventToCommandArgs args)
 		{
+			XmlQueryConditionSetViewModel set = Parent;
+			set.RemoveCondition(this);
+			set.GetRootConditionSet().CleanConditions();
 		}
 
 		private SimpleCommand<object, EventToCommandArgs> changeNegativeConditionCommand;

@@ -421,7 +421,7 @@ namespace QuataLin.UI.ViewModel
         {
             XmlQueryStateChange handler = OnXmlQueryStateChanged;
             if (handler != null)
-                handler(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.RegistrationRequired, obj.GetOkCommand()));
+                handler(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.RegistrationChanged, obj.GetOkCommand()));
         }
 
 
@@ -484,7 +484,7 @@ namespace QuataLin.UI.ViewModel
         [MediatorMessageSink("FilesToReadChanged")]
         void OnFilesToReadChanged(FilesListViewModel e)
         {
-            OnXmlQueryStateChanged(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToStructChanged, FilesListViewModel.FilesList.Where(p => p.IsSchemaLoaded).Count() > 0));
+            OnXmlQueryStateChanged(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToLoadChanged, FilesListViewModel.FilesList.Where(p => p.IsSchemaLoaded).Count() > 0));
         }
 
         [MediatorMessageSink("FilesToQueryChanged")]
@@ -497,7 +497,7 @@ namespace QuataLin.UI.ViewModel
         [MediatorMessageSink("FileUseChanged")]
         void OnFileUseChanged(FileViewModel fileUseChanged)
         {
-            OnXmlQueryStateChanged(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToStructChanged, FilesListViewModel.FilesList.Where(p => p.IsSchemaLoaded).Count() > 0));
+            OnXmlQueryStateChanged(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToLoadChanged, FilesListViewModel.FilesList.Where(p => p.IsSchemaLoaded).Count() > 0));
             OnXmlQueryStateChanged(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToQueryChanged, FilesListViewModel.FilesList.Where(p => p.IsRequested).Count() > 0 && this.QueryNodesViewModel.QueryNodes.Count > 0));
         }
 
@@ -823,7 +823,7 @@ namespace QuataLin.UI.ViewModel
 
             handler = OnXmlQueryStateChanged;
             if (handler != null)
-                handler(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToStructChanged, FilesListViewModel.FilesList.Where(p => p.IsSchemaLoaded).Count() > 0));
+                handler(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.FilesToLoadChanged, FilesListViewModel.FilesList.Where(p => p.IsSchemaLoaded).Count() > 0));
 
             handler = OnXmlQueryStateChanged;
             if (handler != null)

@@ -5,6 +5,7 @@ namespace QuataLin.UI.ViewModel
     using System.ComponentModel;
     using System.ComponentModel.Composition;
     using QuataLin.Service;
+    using QuataLin.UI.Global;
 
     /// <summary>
     /// XmlSchemaTreeViewModel
@@ -198,7 +199,7 @@ namespace QuataLin.UI.ViewModel
         {
             // Each command only broadcasts a message with the value true. Whatever is registered
             // for that message does the work, and nothing here waits for it.
-            Mediator.Instance.NotifyColleagues<bool>(XQCommands.OpenFilesDialog, true);
+            Mediator.Instance.NotifyColleagues<bool>(MediatorMessage.OpenFiles, true);
         }
 
         /// <summary>
@@ -206,7 +207,7 @@ namespace QuataLin.UI.ViewModel
         /// </summary>
         private void LoadXsd(object obj)
         {
-            Mediator.Instance.NotifyColleagues<bool>(XQCommands.LoadXsd, true);
+            Mediator.Instance.NotifyColleagues<bool>(MediatorMessage.LoadXsd, true);
         }
 
         /// <summary>
@@ -214,7 +215,7 @@ namespace QuataLin.UI.ViewModel
         /// </summary>
         private void LoadStructure(object obj)
         {
-            Mediator.Instance.NotifyColleagues<bool>(XQCommands.LoadStructure, true);
+            Mediator.Instance.NotifyColleagues<bool>(MediatorMessage.LoadStructure, true);
         }
 
         /// <summary>
@@ -222,7 +223,7 @@ namespace QuataLin.UI.ViewModel
         /// </summary>
         private void OpenAndLoads(object obj)
         {
-            Mediator.Instance.NotifyColleagues<bool>(XQCommands.OpenAndLoad, true);
+            Mediator.Instance.NotifyColleagues<bool>(MediatorMessage.OpenAndLoadFiles, true);
         }
         #endregion
     }

@@ -10,6 +10,7 @@ using System.Xml;
 using System.Xml.Schema;
 using Cinch;
 using QuataLin.Service;
+using QuataLin.UI.Global;
 
 namespace QuataLin.UI.ViewModel
 {
@@ -58,6 +59,23 @@ namespace QuataLin.UI.ViewModel
         private static PropertyChangedEventArgs elementVisualChangeArgs = ObservableHelper.CreateArgs<XmlStructureElementViewModel>(p => p.ElementVisual);
         private static PropertyChangedEventArgs pathChangeArgs = ObservableHelper.CreateArgs<XmlStructureElementViewModel>(q => q.Path);
 
+
+        /// <summary>
+        /// A sample node over an empty model, for design time.
+        /// </summary>
+        public XmlStructureElementViewModel()
+            : this(new SchemaNode(string.Empty), null)
+        {
+        }
+
+        /// <summary>
+        /// A root node: no parent, its children loaded when it is expanded.
+        /// </summary>
+        /// <param name="xSchemaElem">The structure element.</param>
+        public XmlStructureElementViewModel(SchemaNode xSchemaElem)
+            : this(xSchemaElem, null)
+        {
+        }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="XmlStructureElementViewModel"/> class.
@@ -540,7 +558,7 @@ namespace QuataLin.UI.ViewModel
             if (args.ClickCount == 2)
             {
                 // The message carries this node itself, not a list of its leaves.
-                Mediator.Instance.NotifyColleagues(MediatorMessages.AddNodeToQuery, this);
+                Mediator.Instance.NotifyColleagues(MediatorMessage.QueryNodesAdded, this);
             }
         }
         /// <summary>

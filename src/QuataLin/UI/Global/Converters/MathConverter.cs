@@ -96,6 +96,16 @@ namespace QuataLin.UI.Global.Converters
     private sealed partial class NumericConstant : MathConverter.IExpression
     {
       private decimal _value;
+
+      public NumericConstant(decimal value)
+      {
+        this._value = value;
+      }
+
+      public decimal GetValue(object[] values)
+      {
+        return this._value;
+      }
     }
 
     private sealed partial class ConstantOperand : MathConverter.IExpression
@@ -105,6 +115,11 @@ namespace QuataLin.UI.Global.Converters
       public ConstantOperand(int index)
       {
         this._index = index;
+      }
+
+      public decimal GetValue(object[] values)
+      {
+        return System.Convert.ToDecimal(values[this._index], CultureInfo.InvariantCulture);
       }
     }
 
@@ -140,6 +155,11 @@ namespace QuataLin.UI.Global.Converters
             throw new ArgumentException("Internal error. Unexpected operator: " + (object) op);
         }
       }
+
+      public decimal GetValue(object[] values)
+      {
+        return this._func(this._left.GetValue(values), this._right.GetValue(values));
+      }
     }
 
     private sealed partial class GroupedExpression : MathConverter.IExpression
@@ -150,12 +170,98 @@ namespace QuataLin.UI.Global.Converters
       {
         this._value = value;
       }
+
+      public decimal GetValue(object[] values)
+      {
+        return this._value.GetValue(values);
+      }
     }
 
     private sealed partial class ExpressionParser
     {
       private string _mathExpression;
       private int _offset;
+
+      /// <summary>
+      /// Decimal numbers, operands {0}, {1}... for values[0], values[1]..., + - * / with * and /
+      /// first, left to right, and parentheses. Anything else throws.
+      /// </summary>
+      public MathConverter.IExpression ParseMath(string mathExpression)
+      {
+        this._mathExpression = mathExpression;
+        this._offset = 0;
+        MathConverter.IExpression expression = this.ParseSum();
+        if (this.Peek() != '\0')
+          throw new FormatException("Unexpected character at " + this._offset + " in " + mathExpression);
+        return expression;
+      }
+
+      private MathConverter.IExpression ParseSum()
+      {
+        MathConverter.IExpression left = this.ParseProduct();
+        while (this.Peek() == '+' || this.Peek() == '-')
+        {
+          char op = this._mathExpression[this._offset++];
+          left = new MathConverter.BinaryOperator(op, left, this.ParseProduct());
+        }
+        return left;
+      }
+
+      private MathConverter.IExpression ParseProduct()
+      {
+        MathConverter.IExpression left = this.ParseOperand();
+        while (this.Peek() == '*' || this.Peek() == '/')
+        {
+          char op = this._mathExpression[this._offset++];
+          left = new MathConverter.BinaryOperator(op, left, this.ParseOperand());
+        }
+        return left;
+      }
+
+      private MathConverter.IExpression ParseOperand()
+      {
+        char next = this.Peek();
+        if (next == '(')
+        {
+          this._offset++;
+          MathConverter.IExpression inner = this.ParseSum();
+          this.Expect(')');
+          return new MathConverter.GroupedExpression(inner);
+        }
+        if (next == '{')
+        {
+          this._offset++;
+          int index = int.Parse(this.ReadWhile(char.IsDigit), CultureInfo.InvariantCulture);
+          this.Expect('}');
+          return new MathConverter.ConstantOperand(index);
+        }
+        return new MathConverter.NumericConstant(decimal.Parse(this.ReadWhile(c => char.IsDigit(c) || c == '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture));
+      }
+
+      private string ReadWhile(Func<char, bool> accept)
+      {
+        int start = this._offset;
+        while (this._offset < this._mathExpression.Length && accept(this._mathExpression[this._offset]))
+          this._offset++;
+        return this._mathExpression.Substring(start, this._offset - start);
+      }
+
+      private void Expect(char expected)
+      {
+        if (this.Peek() != expected)
+          throw new FormatException("Expected '" + expected + "' at " + this._offset + " in " + this._mathExpression);
+        this._offset++;
+      }
+
+      /// <summary>
+      /// The next character after white space, or '\0' at the end.
+      /// </summary>
+      private char Peek()
+      {
+        while (this._offset < this._mathExpression.Length && char.IsWhiteSpace(this._mathExpression[this._offset]))
+          this._offset++;
+        return this._offset < this._mathExpression.Length ? this._mathExpression[this._offset] : '\0';
+      }
     }
   }
 }
