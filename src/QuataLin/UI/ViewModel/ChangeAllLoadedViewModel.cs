@@ -15,6 +15,11 @@ public class ChangeAllLoadedViewModel : ViewModelBase
         { 
             get { return this.changeAllLoadedCommand; } 
         }
+        public ChangeAllLoadedViewModel ()
+        {
+            SetChangeAllLoadedCommand(new SimpleCommand<object, bool>(SetChangeAllLoadedCommand));
+        }
+
         private void SetChangeAllLoadedCommand (SimpleCommand<object, bool> value)
         { 
             this.changeAllLoadedCommand = value; 

@@ -15,6 +15,11 @@ public class ChangeAllRequestedViewModel : ViewModelBase
         { 
             get { return this.changeAllRequestedCommand; } 
         }
+        public ChangeAllRequestedViewModel ()
+        {
+            SetChangeAllRequestedCommand(new SimpleCommand<object, bool>(SetChangeAllRequestedCommand));
+        }
+
         private void SetChangeAllRequestedCommand (SimpleCommand<object, bool> value)
         { 
             this.changeAllRequestedCommand = value; 

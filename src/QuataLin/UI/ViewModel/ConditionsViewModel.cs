@@ -21,6 +21,13 @@ public class ConditionsViewModel : ViewModelBase, IDesignTimeAware
         private static PropertyChangedEventArgs HasConditionChangeArgs;
         private SimpleCommand<object, EventToCommandArgs> removeConditionCommand;
 
+        public ConditionsViewModel ()
+        {
+            Mediator.Instance.Register(this);
+            Condition = new ObservableCollection<TreeConditionViewModel>();
+            SetRemoveConditionCommand(new SimpleCommand<object, EventToCommandArgs>(SetRemoveConditionCommand));
+        }
+
         public void DesignTimeInitialization ()
         {
         }

@@ -15,13 +15,18 @@ public class DeleteAllFilesViewModel : ViewModelBase
         { 
             get { return this.deleteAllFilesCommand; } 
         }
+        public DeleteAllFilesViewModel ()
+        {
+            SetDeleteAllFilesCommand(new SimpleCommand<object, object>(SetDeleteAllFilesCommand));
+        }
+
         private void SetDeleteAllFilesCommand (SimpleCommand<object, object> value)
         { 
             this.deleteAllFilesCommand = value; 
         }
         /// <summary>
         /// The argument is ignored. FilesListViewModel.DeleteFiles receives the true value,
-        /// replaces the list and then sends "ViewFilesList".
+        /// replaces the list and then sends FilesDeleted.
         /// </summary>
         private void SetDeleteAllFilesCommand (object arg)
         {

@@ -3,6 +3,7 @@ namespace QuataLin.UI.ViewModel
 using System;
 using System.ComponentModel;
 using Cinch;
+using Global;
 using MEFedMVVM.ViewModelLocator;
 using System.IO;
 using System.Windows;
@@ -73,7 +74,7 @@ public class FileViewModel : ViewModelBase
             {   
                 this.isSchemaLoaded = value;
                 NotifyPropertyChanged (IsSchemaLoadedChangeArgs);
-                // IsSchemaLoaded and IsRequested also broadcast "FileStateChanged" after notifying
+                // IsSchemaLoaded and IsRequested also broadcast FileUseChanged after notifying
                 // bindings. IsInProgress, FormatedLength and CurrentProgress only notify bindings.
                 PropChanged();
             }
@@ -146,7 +147,7 @@ public class FileViewModel : ViewModelBase
         /// </summary>
         private void PropChanged()
         {
-            Mediator.Instance.NotifyColleagues<FileViewModel>("FileStateChanged",this);
+            Mediator.Instance.NotifyColleagues<FileViewModel>(MediatorMessage.FileUseChanged,this);
         }
 
     #region Commands action

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Controls;
 using Cinch;
+using Global;
 using MEFedMVVM.ViewModelLocator;
 
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
@@ -63,6 +64,17 @@ public class FilesListViewModel : ViewModelBase
         {
             get { return this.addFileCommand; } 
         }
+        /// <summary>
+        /// Both commands open files: 0 replaces the list, 1 appends to it.
+        /// </summary>
+        public FilesListViewModel ()
+        {
+            Mediator.Instance.Register(this);
+            FilesList = new DispatcherNotifiedObservableCollection<FileViewModel>();
+            SetOpenFileCommand(new SimpleCommand<object, int>(SetOpenFileCommand));
+            SetAddFileCommand(new SimpleCommand<object, int>(SetOpenFileCommand));
+        }
+
         private void SetAddFileCommand (SimpleCommand<object, int> value)
         { 
             this.addFileCommand = value; 
@@ -77,11 +89,11 @@ public class FilesListViewModel : ViewModelBase
     void RemoveFile (FileViewModel fvm)
     {
         // Removing a file that is not in the list leaves the list unchanged. An empty list,
-        // however it was reached, sends "ViewFilesList" with this view model.
+        // however it was reached, sends FilesDeleted with this view model.
         filesList.Remove(fvm);
         if(filesList.Count == 0)
         {
-            Mediator.Instance.NotifyColleagues<FilesListViewModel>("ViewFilesList",this);
+            Mediator.Instance.NotifyColleagues<FilesListViewModel>(MediatorMessage.FilesDeleted,this);
         }
     }
         /// <summary>
@@ -91,7 +103,7 @@ public class FilesListViewModel : ViewModelBase
         [MediatorMessageSink( "ChangeAllFilesLoad" )]
         private void ChangeLoadedAll ( bool arg)
         {
-            // Each IsSchemaLoaded set also sends "FileStateChanged", so this loop raises one
+            // Each IsSchemaLoaded set also sends FileUseChanged, so this loop raises one
             // message per file.
             foreach (FileViewModel fvm in this.FilesList)
             {
@@ -122,7 +134,7 @@ public class FilesListViewModel : ViewModelBase
             // A new collection is assigned rather than the old one cleared, so FilesList raises a
             // property change and views rebind.
             FilesList = new DispatcherNotifiedObservableCollection<FileViewModel>();
-            Mediator.Instance.NotifyColleagues<FilesListViewModel>("ViewFilesList",this);
+            Mediator.Instance.NotifyColleagues<FilesListViewModel>(MediatorMessage.FilesDeleted,this);
         }
 
         ///<summary>
@@ -136,9 +148,9 @@ public class FilesListViewModel : ViewModelBase
             {
                 //opens the file browser
                 openFileDialog = new OpenFileDialog();
-                openFileDialog.DefaultExt = ".xsd";
+                openFileDialog.DefaultExt = ".xml";
                 openFileDialog.CheckFileExists = true;
-                openFileDialog.Filter = "Xml file (*.xsd)|*.xsd";
+                openFileDialog.Filter = "Xml file (*.xml)|*.xml";
                 openFileDialog.Multiselect = true;
 
                 // ShowDialog blocks until the user closes the dialog. Any result other than OK
@@ -159,9 +171,9 @@ public class FilesListViewModel : ViewModelBase
                     {
                         this.FilesList.Add(new FileViewModel(new FileInfo(name)));
                     }
-                // "DisplayFilesList" is sent only after an OK result, once all chosen files have
+                // FileAdded is sent only after an OK result, once all chosen files have
                 // been added.
-                Mediator.Instance.NotifyColleagues<FilesListViewModel>("DisplayFilesList",this);
+                Mediator.Instance.NotifyColleagues<FilesListViewModel>(MediatorMessage.FileAdded,this);
                 }else return false;
             }
             catch (Exception ex)

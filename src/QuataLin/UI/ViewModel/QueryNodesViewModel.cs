@@ -18,6 +18,14 @@ namespace QuataLin.UI.ViewModel
         static PropertyChangedEventArgs HasNodeChangedEventArgs = ObservableHelper.CreateArgs<QueryNodesViewModel>(x => x.HasNode);
         static PropertyChangedEventArgs SelectedIndeChangedEventArgs = ObservableHelper.CreateArgs<QueryNodesViewModel>(x => x.SelectedIndex);
 
+        public QueryNodesViewModel()
+        {
+            Mediator.Instance.Register(this);
+            QueryNodes = new ObservableCollection<XmlStructureElementViewModel>();
+            SelectedIndex = -1;
+            RemoveNodeFromQueryNodesCommand = new SimpleCommand<object, EventToCommandArgs>(RemoveNodeFromQueryNodes);
+        }
+
         public void DesignTimeInitialization()
         {
             XmlStructureElementViewModel element = new XmlStructureElementViewModel();

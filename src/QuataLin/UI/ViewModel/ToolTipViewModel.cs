@@ -5,6 +5,7 @@ using System.Timers;
 using MEFedMVVM.ViewModelLocator;
 using MEFedMVVM.Common;
 using Cinch;
+using QuataLin.UI.Global;
 
 namespace QuataLin.UI.ViewModel
 {
@@ -232,19 +233,19 @@ namespace QuataLin.UI.ViewModel
 
         /// <summary>
         /// The message is sent asynchronously, so the receiver runs later and gets this instance.
-        /// The command itself never changes IsChecked. The message key must match the receiver's
-        /// registration exactly.
+        /// The command itself never changes IsChecked. XmlQueryViewModel.OnRunStateChanged receives
+        /// it.
         /// </summary>
         private void HaveClickedQuery(object obj)
         {
-            Mediator.Instance.NotifyColleaguesAsync<ToolTipViewModel>("ToolTipViewChangeStates", this);
+            Mediator.Instance.NotifyColleaguesAsync<ToolTipViewModel>(MediatorMessage.RunStateChanged, this);
         }
 
         private void HaveClickedStop(object obj)
         {
-            // The message is sent asynchronously, and its key must match the receiver's
-            // registration exactly.
-            Mediator.Instance.NotifyColleaguesAsync<ToolTipViewModel>("ToolTipViewStopQuery", this);
+            // The message is sent asynchronously; XmlQueryViewModel.OnQueryStopRequested receives
+            // it.
+            Mediator.Instance.NotifyColleaguesAsync<ToolTipViewModel>(MediatorMessage.QueryStopRequested, this);
         }
         #endregion
 

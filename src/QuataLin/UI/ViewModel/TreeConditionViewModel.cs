@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using Cinch;
+using QuataLin.UI.Global;
 
 namespace QuataLin.UI.ViewModel
 {
@@ -292,9 +293,9 @@ namespace QuataLin.UI.ViewModel
 
         void ApplyToElements()
         {
-            // The message is sent asynchronously, so handlers run after the setter returns. The
-            // key must match the receivers' registration exactly, spelling included.
-            Mediator.Instance.NotifyColleaguesAsync<bool>("IsInstructionColapse", true);
+            // The message is sent asynchronously, so handlers run after the setter returns.
+            // QueryNodesViewModel.UnSelectQueryNodes receives it.
+            Mediator.Instance.NotifyColleaguesAsync<bool>(MediatorMessage.ConditionSelected, true);
         }
 
         #endregion //IsSelected Has Changed Method

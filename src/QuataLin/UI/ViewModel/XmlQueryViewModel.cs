@@ -125,6 +125,37 @@ namespace QuataLin.UI.ViewModel
 
         #endregion
 
+        public XmlQueryViewModel()
+        {
+            Mediator.Instance.Register(this);
+
+            this.RegistrationViewModel = new RegistrationViewModel();
+            this.FilesListViewModel = new FilesListViewModel();
+            this.XmlSchemaTreeViewModel = new XmlSchemaTreeViewModel();
+            this.QueryNodesViewModel = new QueryNodesViewModel();
+            this.ToolTipViewModel = new ToolTipViewModel();
+            this.ConditionsViewModel = new ConditionsViewModel();
+
+            this.LoadSchemaFromXmlCommand = new SimpleCommand<Object, Object>(this.FilesListViewModelCanLoad, this.LoadSchemaFromXml);
+            this.LoadSchemaFromXsdCommand = new SimpleCommand<Object, Object>(FilesListViewModelAlwaysCanLoad, this.LoadSchemaFromXsd);
+            this.RunQueryCommand = new SimpleCommand<Object, Object>(this.FilesListViewModelCanQuery, this.RunQuery);
+            this.ExtractXmlCommand = new SimpleCommand<Object, Object>(this.FilesListViewModelCanExtract, this.ExtractXml);
+
+            // Rows left in the buffer between flushes are printed on the next tick.
+            this._timer = new DispatcherTimer();
+            this._timer.Interval = TimeSpan.FromSeconds(1);
+            this._timer.Tick += new EventHandler(this.OnPrintTimedEvent);
+
+            this.CurrentVisualState = "ReadyState";
+            this.RunState = "RunningState";
+            this.FilesListVisibility = Visibility.Collapsed;
+            this.LineNumberToPrint = 1000;
+
+            XmlQueryLoaded handler = OnXmlQueryLoaded;
+            if (handler != null)
+                handler(this, new EventArgs());
+        }
+
         #region Properties
 
         public void DesignTimeInitialization()
@@ -305,7 +336,7 @@ namespace QuataLin.UI.ViewModel
         public void ResetQueryPanel()
         {
             this.FilesListViewModel.FilesList = new DispatcherNotifiedObservableCollection<QuataLin.UI.ViewModel.FileViewModel>();
-            Mediator.Instance.NotifyColleagues("FilesListChanged", this.FilesListViewModel);
+            Mediator.Instance.NotifyColleagues(MediatorMessage.FilesDeleted, this.FilesListViewModel);
             this.XmlSchemaTreeViewModel.Root = new DispatcherNotifiedObservableCollection<XmlStructureElementViewModel>();
             this.QueryNodesViewModel.QueryNodes = new System.Collections.ObjectModel.ObservableCollection<XmlStructureElementViewModel>();
             this.ConditionsViewModel.Condition = new System.Collections.ObjectModel.ObservableCollection<TreeConditionViewModel>();
@@ -337,7 +368,7 @@ namespace QuataLin.UI.ViewModel
             // The whole list is replaced with a one-file list, not appended to.
             this.FilesListViewModel.FilesList = new DispatcherNotifiedObservableCollection<QuataLin.UI.ViewModel.FileViewModel>();
             this.FilesListViewModel.FilesList.Add(new FileViewModel(new System.IO.FileInfo(fileName)));
-            Mediator.Instance.NotifyColleagues("FilesListChanged", this.FilesListViewModel);
+            Mediator.Instance.NotifyColleagues(MediatorMessage.FileAdded, this.FilesListViewModel);
         }
 
 

@@ -15,6 +15,16 @@ namespace QuataLin.UI.ViewModel
     {
         #region Ctor
 
+        public XmlSchemaTreeViewModel()
+        {
+            Mediator.Instance.Register(this);
+            Root = new DispatcherNotifiedObservableCollection<XmlStructureElementViewModel>();
+            OpenFilesCommand = new SimpleCommand<object, object>(OpenFiles);
+            OpenAndLoadFilesCommand = new SimpleCommand<object, object>(OpenAndLoads);
+            LoadStructureCommand = new SimpleCommand<object, object>(LoadStructure);
+            LoadXsdCommand = new SimpleCommand<object, object>(LoadXsd);
+        }
+
         #endregion
 
         #region IDesignTimeAware
