@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -161,11 +162,26 @@ namespace Cinch
 
     /// <summary>
     /// Raises its change events on the dispatcher of the thread that made it, so items added from
-    /// a worker thread reach a bound view on its own thread.
+    /// a worker thread reach a bound view on its own thread. One made on a thread without a
+    /// dispatcher (a worker) uses the first dispatcher a collection was made on: the view's.
     /// </summary>
     public class DispatcherNotifiedObservableCollection<T> : ObservableCollection<T>
     {
-        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+        private static Dispatcher viewDispatcher;
+        private readonly Dispatcher dispatcher;
+
+        public DispatcherNotifiedObservableCollection()
+        {
+            this.dispatcher = Dispatcher.FromThread(Thread.CurrentThread);
+            if (this.dispatcher == null)
+            {
+                this.dispatcher = viewDispatcher ?? Dispatcher.CurrentDispatcher;
+            }
+            if (viewDispatcher == null)
+            {
+                viewDispatcher = this.dispatcher;
+            }
+        }
 
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {

@@ -5,5 +5,9 @@ namespace QuataLin.UI
 {
   public partial class ExpanderGrid : UserControl
   {
+    public ExpanderGrid()
+    {
+      this.InitializeComponent();
+    }
   }
 }

@@ -1,17 +1,31 @@
 namespace QuataLin.UI.View
 {
+    using System.Windows;
+    using System.Windows.Input;
+    using Cinch;
     using QuataLin.UI.ViewModel;
 
     /// <summary>
-    /// The task pane.
+    /// The task pane: it creates its view model and binds every part of it.
     /// </summary>
     public partial class XmlQueryView : System.Windows.Controls.UserControl
     {
         public XmlQueryView()
         {
+            this.XmlQueryViewModel = new XmlQueryViewModel();
+            this.DataContext = this.XmlQueryViewModel;
             this.InitializeComponent();
         }
 
         public XmlQueryViewModel XmlQueryViewModel { get; private set; }
+
+        /// <summary>
+        /// Hands the mouse event to the command in the element's Tag; the condition commands act
+        /// on a double-click.
+        /// </summary>
+        private void OnCommandMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            ((ICommand)((FrameworkElement)sender).Tag).Execute(new EventToCommandArgs(e));
+        }
     }
 }
