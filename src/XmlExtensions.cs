@@ -124,9 +124,10 @@ internal static class XmlExtensions
     /// <returns>構造の先頭</returns>
     private static SchemaNode ParsePath(string aPath)
     {
-        // "a/b/c" (with the string-table separator for "/") gives a at depth 0, b at 1 and c at 2, each a child of the one before. Parts
-        // starting with the string-table prefix become attributes with the prefix removed, and
-        // they still act as parent for the parts that follow.
+        // "a/b/c", with the string-table separator for "/", gives a at depth 0, b at 1 and c at 2,
+        // each a child of the one before. Parts starting with the string-table prefix become
+        // attributes with the prefix removed, and they still act as parent for the parts that
+        // follow.
         string[] parts = aPath.Split(new string[] { StringTable.GetString(-930155105) }, StringSplitOptions.None);
         SchemaNode root = null;
         SchemaNode parent = null;
