@@ -86,12 +86,12 @@ internal sealed class NameHolder
     }
 
     /// <summary>
-    /// Trial days left, from 30 down to 0; a trial start after today gives no extra days.
+    /// Trial days left, from 30 down to 0; a trial start after today counts as expired.
     /// </summary>
     public int GetRemainingDays()
     {
         int used = (int)(DateTime.Today - this.trialStart).TotalDays;
-        return Math.Max(0, TrialDays - Math.Max(0, used));
+        return used < 0 ? 0 : Math.Max(0, TrialDays - used);
     }
 
     public bool IsValid()

@@ -226,7 +226,7 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
                     this.OnElementLoaded(this, new FileEventArgs(xmlContent));
                 }
             }
-            else
+            else if (reader.NodeType != XmlNodeType.EndElement)
             {
                 reader.Read();
             }

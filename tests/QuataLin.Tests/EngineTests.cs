@@ -130,6 +130,20 @@ public class EngineTests
     }
 
     [Fact]
+    public void ExtractionGoesOnToTheNextContainerAfterASkippedElement()
+    {
+        string xml = "<catalog><items><item id=\"1\"><name>A</name></item><note>x</note></items><items><item id=\"2\"><name>B</name></item></items></catalog>";
+        SchemaNode item = Node(Infer(xml), "items", "item");
+        List<string> found = new List<string>();
+        XmlSchemaLoader loader = new XmlSchemaLoader(new List<FileInfo> { Write(xml) }, new List<SchemaNode> { item.Children["id"], item.Children["name"] }, new ConditionGroup());
+        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
+        loader.LoadAll();
+
+        Assert.Equal(2, found.Count);
+        Assert.StartsWith("<item id=\"2\">", found[1]);
+    }
+
+    [Fact]
     public void StoppingALoadLeavesTheRemainingFilesUnread()
     {
         FileInfo second = Write("<a><c/></a>");
@@ -158,6 +172,13 @@ public class EngineTests
         later.Read();
         Assert.Equal(0, later.GetRemainingDays());
         Assert.False(later.GetOkCommand());
+
+        lines[2] = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+        File.WriteAllLines(file, lines);
+        NameHolder ahead = new NameHolder();
+        ahead.Read();
+        Assert.Equal(0, ahead.GetRemainingDays());
+        Assert.False(ahead.GetOkCommand());
 
         Assert.False(new NameHolder("Someone", "AAAA-BBBB-CCCC-DDDD-EEEE").IsValid());
     }
