@@ -2,6 +2,7 @@
 // is a plain in-memory workbook with one sheet, holding only the members this project calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -48,6 +49,22 @@ namespace Microsoft.Office.Interop.Excel
         /// Range[cell, cell]: the block between two cells.
         /// </summary>
         public RangeSelector Range { get; private set; }
+
+        /// <summary>
+        /// The block from the first to the last cell that holds a value; A1 on an empty sheet.
+        /// </summary>
+        public Range UsedRange
+        {
+            get
+            {
+                List<Tuple<int, int>> used = this.Values.Where(cell => cell.Value != null).Select(cell => cell.Key).ToList();
+                if (used.Count == 0)
+                {
+                    return new Range(this, 1, 1, 1, 1);
+                }
+                return new Range(this, used.Min(cell => cell.Item1), used.Min(cell => cell.Item2), used.Max(cell => cell.Item1), used.Max(cell => cell.Item2));
+            }
+        }
     }
 
     public class RangeSelector
@@ -105,16 +122,29 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// The top left cell's value; setting a two-dimensional array fills the block from it, any
-        /// other value fills every cell.
+        /// A cell's value, or for a block a two-dimensional array counted from 1; setting a
+        /// two-dimensional array fills the block from it, any other value fills every cell.
         /// </summary>
         public object Value2
         {
             get
             {
                 object value;
-                this.sheet.Values.TryGetValue(Tuple.Create(this.Row, this.Column), out value);
-                return value;
+                if (this.Row == this.LastRow && this.Column == this.LastColumn)
+                {
+                    this.sheet.Values.TryGetValue(Tuple.Create(this.Row, this.Column), out value);
+                    return value;
+                }
+                Array block = Array.CreateInstance(typeof(object), new[] { this.LastRow - this.Row + 1, this.LastColumn - this.Column + 1 }, new[] { 1, 1 });
+                for (int r = this.Row; r <= this.LastRow; r++)
+                {
+                    for (int c = this.Column; c <= this.LastColumn; c++)
+                    {
+                        this.sheet.Values.TryGetValue(Tuple.Create(r, c), out value);
+                        block.SetValue(value, r - this.Row + 1, c - this.Column + 1);
+                    }
+                }
+                return block;
             }
             set
             {

@@ -15,6 +15,8 @@ namespace QuataLin
     {
         private readonly Dictionary<XmlQueryButtonState, object> buttonStates = new Dictionary<XmlQueryButtonState, object>();
 
+        private bool running;
+
         public XmlQueryView Pane { get; private set; }
 
         public XmlQueryViewModel Query
@@ -24,7 +26,7 @@ namespace QuataLin
 
         /// <summary>
         /// The ribbon works with a valid key, or once the pane reports it is loaded: the trial was
-        /// continued or a key was registered in the pane.
+        /// continued or a key was registered in the pane. It waits while a load or a query runs.
         /// </summary>
         public bool IsReady
         {
@@ -32,7 +34,7 @@ namespace QuataLin
             {
                 lock (this.buttonStates)
                 {
-                    return this.Query.RegistrationViewModel.IsValid || this.buttonStates.ContainsKey(XmlQueryButtonState.Loaded);
+                    return !this.running && (this.Query.RegistrationViewModel.IsValid || this.buttonStates.ContainsKey(XmlQueryButtonState.Loaded));
                 }
             }
         }
@@ -50,6 +52,14 @@ namespace QuataLin
             lock (this.buttonStates)
             {
                 this.buttonStates[e.GoToButtonState] = e.Param;
+                if (e.GoToButtonState == XmlQueryButtonState.SchemaExtracting || e.GoToButtonState == XmlQueryButtonState.QueryRunning)
+                {
+                    this.running = true;
+                }
+                else if (e.GoToButtonState == XmlQueryButtonState.QueryFinished)
+                {
+                    this.running = false;
+                }
             }
         }
     }

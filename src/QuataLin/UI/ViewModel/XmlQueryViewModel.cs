@@ -379,6 +379,11 @@ namespace QuataLin.UI.ViewModel
 
         public void LoadSchema()
         {
+            if (!this.LoadSchemaFromXmlCommand.CanExecute(null))
+            {
+                return;
+            }
+
             this.LoadSchemaFromXmlCommand.Execute(null);
         }
 
@@ -402,11 +407,21 @@ namespace QuataLin.UI.ViewModel
 
         public void RunQuery()
         {
+            if (!this.RunQueryCommand.CanExecute(null))
+            {
+                return;
+            }
+
             this.RunQueryCommand.Execute(null);
         }
 
         public void ExtractXml()
         {
+            if (!this.ExtractXmlCommand.CanExecute(null))
+            {
+                return;
+            }
+
             System.Windows.Forms.SaveFileDialog dlg = new System.Windows.Forms.SaveFileDialog();
             dlg.DefaultExt = ".xml";
             dlg.Filter = "XML Documents (.xml)|*.xml";
@@ -425,6 +440,11 @@ namespace QuataLin.UI.ViewModel
 
         public void RunQueryToCsv()
         {
+            if (!this.RunQueryCommand.CanExecute(null))
+            {
+                return;
+            }
+
             System.Windows.Forms.SaveFileDialog dlg = new System.Windows.Forms.SaveFileDialog();
             dlg.DefaultExt = ".csv";
             dlg.Filter = "Comma Separated Values (.csv)|*.csv";
@@ -1319,7 +1339,7 @@ namespace QuataLin.UI.ViewModel
                     string xmlLine = string.Empty;
                     // Missing keys leave an empty field, so column positions stay fixed. Example
                     // without the file name and with 3 columns: {0:"x", 2:"z"} becomes "x||z".
-                    for (int jj = 0; jj < this.ColumnOffset.Count; jj++)
+                    for (int jj = 0; jj < this.ColumnOffset.Count - (PrintFileName ? 1 : 0); jj++)
                     {
                         if (fileResult.ContainsKey(jj))
                         {
