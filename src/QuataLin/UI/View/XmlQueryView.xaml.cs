@@ -21,11 +21,12 @@ namespace QuataLin.UI.View
 
         /// <summary>
         /// Hands the mouse event to the command in the element's Tag; the condition commands act
-        /// on a double-click.
+        /// on a double-click, which then does not also open or close the set.
         /// </summary>
         private void OnCommandMouseDown(object sender, MouseButtonEventArgs e)
         {
             ((ICommand)((FrameworkElement)sender).Tag).Execute(new EventToCommandArgs(e));
+            e.Handled = e.ClickCount == 2;
         }
     }
 }

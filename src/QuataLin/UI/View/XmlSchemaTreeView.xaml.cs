@@ -17,10 +17,12 @@ public partial class XmlSchemaTreeView : System.Windows.Controls.UserControl {
     }
 
     /// <summary>
-    /// Hands the mouse event to the node's command, which acts on a double-click.
+    /// Hands the mouse event to the node's command, which acts on a double-click; that
+    /// double-click then does not also open or close the node.
     /// </summary>
     private void OnNodeMouseDown(object sender, MouseButtonEventArgs e) {
         ((ICommand)((FrameworkElement)sender).Tag).Execute(new EventToCommandArgs(e));
+        e.Handled = e.ClickCount == 2;
     }
 }
 }

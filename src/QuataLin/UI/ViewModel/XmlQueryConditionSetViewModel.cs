@@ -34,12 +34,16 @@ namespace QuataLin.UI.ViewModel
 
 		/// <summary>
 		/// An And set with one condition per leaf of a schema element dropped on the conditions.
+		/// With more than one leaf, each condition sits in its own one-condition set.
 		/// </summary>
 		public XmlQueryConditionSetViewModel(XmlQueryConditionSetViewModel parent, XmlStructureElementViewModel element)
 		{
 			ChangeConditionSetTypeCommand = new SimpleCommand<object, EventToCommandArgs>(OnChangeConditionSetTypeExecute);
 			Parent = parent;
-			Children = new ObservableCollection<TreeConditionViewModel>(element.GetLeaves().Select(leaf => (TreeConditionViewModel)new XmlQueryConditionViewModel(this, leaf)));
+			List<TreeConditionViewModel> conditions = element.GetLeaves().Select(leaf => (TreeConditionViewModel)new XmlQueryConditionViewModel(this, leaf)).ToList();
+			if (conditions.Count > 1)
+				conditions = conditions.Select(condition => (TreeConditionViewModel)new XmlQueryConditionSetViewModel(this, (XmlQueryConditionViewModel)condition)).ToList();
+			Children = new ObservableCollection<TreeConditionViewModel>(conditions);
 			UpdateVisibility();
 		}
 

@@ -527,6 +527,12 @@ namespace QuataLin.UI.Controls.DragDrop
                 sourceItemContainer = Utilities.GetItemContainer(treeViewItemAncestor2, treeViewItemAncestor1);
             }
 
+            // A press on the tree itself, outside any set, drags nothing.
+            if (this.draggedItem == null)
+            {
+                return;
+            }
+
             ((XmlQueryConditionSetViewModel)this.draggedItem).ElementVisual = sourceItemContainer;
             this.sourceParentTree = Utilities.FindVisualParent<TreeView>(this.sourceItemsControl);
         }
