@@ -40,10 +40,11 @@ namespace QuataLin.UI.ViewModel
 		{
 			ChangeConditionSetTypeCommand = new SimpleCommand<object, EventToCommandArgs>(OnChangeConditionSetTypeExecute);
 			Parent = parent;
-			List<TreeConditionViewModel> conditions = element.GetLeaves().Select(leaf => (TreeConditionViewModel)new XmlQueryConditionViewModel(this, leaf)).ToList();
+			List<XmlQueryConditionViewModel> conditions = element.GetLeaves().Select(leaf => new XmlQueryConditionViewModel(this, leaf)).ToList();
 			if (conditions.Count > 1)
-				conditions = conditions.Select(condition => (TreeConditionViewModel)new XmlQueryConditionSetViewModel(this, (XmlQueryConditionViewModel)condition)).ToList();
-			Children = new ObservableCollection<TreeConditionViewModel>(conditions);
+				Children = new ObservableCollection<TreeConditionViewModel>(conditions.Select(condition => new XmlQueryConditionSetViewModel(this, condition)));
+			else
+				Children = new ObservableCollection<TreeConditionViewModel>(conditions);
 			UpdateVisibility();
 		}
 
