@@ -164,6 +164,13 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         {
             aReader.MoveToNextElement();
 
+            // A comment or instruction after the root leaves no element; the rows still held are
+            // handed on below.
+            if (aReader.EOF)
+            {
+                break;
+            }
+
             if (this.IsCancelled())
             {
                 return;

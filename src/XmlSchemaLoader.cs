@@ -177,6 +177,12 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
         {
             XmlExtensions.MoveToNextElement(reader);
 
+            // A comment or instruction after the root leaves no element, so the document ends here.
+            if (reader.EOF)
+            {
+                break;
+            }
+
             if (this.IsCancelled())
             {
                 return;
@@ -228,6 +234,11 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
             }
             else if (reader.NodeType != XmlNodeType.EndElement)
             {
+                // An empty element has no end tag, so its level is left here.
+                if (reader.IsEmptyElement)
+                {
+                    this.current = this.current.Owner;
+                }
                 reader.Read();
             }
 

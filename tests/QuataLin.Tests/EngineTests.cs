@@ -144,6 +144,36 @@ public class EngineTests
     }
 
     [Fact]
+    public void ExtractionStepsUpAfterAnEmptyContainer()
+    {
+        string xml = "<catalog><items/><items><item id=\"1\"><name>A</name></item></items><items><item id=\"2\"><name>B</name></item></items></catalog>";
+        SchemaNode item = Node(Infer(xml), "items", "item");
+        List<string> found = new List<string>();
+        XmlSchemaLoader loader = new XmlSchemaLoader(new List<FileInfo> { Write(xml) }, new List<SchemaNode> { item.Children["id"], item.Children["name"] }, new ConditionGroup());
+        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
+        loader.LoadAll();
+
+        Assert.Equal(2, found.Count);
+    }
+
+    [Fact]
+    public void AQueryAndAnExtractionGoOnPastACommentAfterTheRoot()
+    {
+        List<FileInfo> files = new List<FileInfo> { Write("<catalog><items><item id=\"1\"><name>A</name></item></items></catalog>\n<!-- exported -->"), Write("<catalog><items><item id=\"2\"><name>B</name></item></items></catalog>") };
+        SchemaNode item = Node(Infer(File.ReadAllText(files[1].FullName)), "items", "item");
+        List<SchemaNode> columns = new List<SchemaNode> { item.Children["id"], item.Children["name"] };
+
+        Assert.Equal(new[] { "A", "B" }, Query(files, columns, new ConditionGroup()).Select(r => r[1]));
+
+        List<string> found = new List<string>();
+        XmlSchemaLoader loader = new XmlSchemaLoader(files, columns, new ConditionGroup());
+        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
+        loader.LoadAll();
+        Assert.Empty(loader.errors);
+        Assert.Equal(2, found.Count);
+    }
+
+    [Fact]
     public void StoppingALoadLeavesTheRemainingFilesUnread()
     {
         FileInfo second = Write("<a><c/></a>");
