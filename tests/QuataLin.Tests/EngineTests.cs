@@ -46,6 +46,16 @@ public class EngineTests
         return rows;
     }
 
+    private static List<string> Extract(List<FileInfo> files, List<SchemaNode> columns, ConditionGroup conditions)
+    {
+        List<string> found = new List<string>();
+        XmlSchemaLoader loader = new XmlSchemaLoader(files, columns, conditions);
+        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
+        loader.LoadAll();
+        Assert.Empty(loader.errors);
+        return found;
+    }
+
     [Fact]
     public void SchemaIsInferredFromFilesAndAnotherRootIsSkipped()
     {
@@ -115,13 +125,7 @@ public class EngineTests
         List<SchemaNode> columns = new List<SchemaNode> { item.Children["name"], item.Children["id"] };
         ConditionGroup fruit = Group(XmlQueryConditionSetType.And, new QueryCondition(item.Children["tag"], XmlQueryConditionType.Equal, "fruit", false));
 
-        List<string> found = new List<string>();
-        XmlSchemaLoader loader = new XmlSchemaLoader(new List<FileInfo> { Write(Catalog) }, columns, fruit);
-        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
-        loader.LoadAll();
-
-        Assert.Empty(loader.errors);
-        Assert.StartsWith("<item id=\"1\">", Assert.Single(found));
+        Assert.StartsWith("<item id=\"1\">", Assert.Single(Extract(new List<FileInfo> { Write(Catalog) }, columns, fruit)));
 
         SchemaNode other = Infer("<catalog><items><item><name>x</name></item></items><shops><shop>y</shop></shops></catalog>");
         ConditionGroup outside = Group(XmlQueryConditionSetType.And, new QueryCondition(Node(other, "shops", "shop"), XmlQueryConditionType.Equal, "y", false));
@@ -134,10 +138,7 @@ public class EngineTests
     {
         string xml = "<catalog><items><item id=\"1\"><name>A</name></item><note>x</note></items><items><item id=\"2\"><name>B</name></item></items></catalog>";
         SchemaNode item = Node(Infer(xml), "items", "item");
-        List<string> found = new List<string>();
-        XmlSchemaLoader loader = new XmlSchemaLoader(new List<FileInfo> { Write(xml) }, new List<SchemaNode> { item.Children["id"], item.Children["name"] }, new ConditionGroup());
-        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
-        loader.LoadAll();
+        List<string> found = Extract(new List<FileInfo> { Write(xml) }, new List<SchemaNode> { item.Children["id"], item.Children["name"] }, new ConditionGroup());
 
         Assert.Equal(2, found.Count);
         Assert.StartsWith("<item id=\"2\">", found[1]);
@@ -148,12 +149,8 @@ public class EngineTests
     {
         string xml = "<catalog><items/><items><item id=\"1\"><name>A</name></item></items><items><item id=\"2\"><name>B</name></item></items></catalog>";
         SchemaNode item = Node(Infer(xml), "items", "item");
-        List<string> found = new List<string>();
-        XmlSchemaLoader loader = new XmlSchemaLoader(new List<FileInfo> { Write(xml) }, new List<SchemaNode> { item.Children["id"], item.Children["name"] }, new ConditionGroup());
-        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
-        loader.LoadAll();
 
-        Assert.Equal(2, found.Count);
+        Assert.Equal(2, Extract(new List<FileInfo> { Write(xml) }, new List<SchemaNode> { item.Children["id"], item.Children["name"] }, new ConditionGroup()).Count);
     }
 
     [Fact]
@@ -164,13 +161,7 @@ public class EngineTests
         List<SchemaNode> columns = new List<SchemaNode> { item.Children["id"], item.Children["name"] };
 
         Assert.Equal(new[] { "A", "B" }, Query(files, columns, new ConditionGroup()).Select(r => r[1]));
-
-        List<string> found = new List<string>();
-        XmlSchemaLoader loader = new XmlSchemaLoader(files, columns, new ConditionGroup());
-        loader.AddItemLoaded((sender, args) => found.Add(args.GetXml()));
-        loader.LoadAll();
-        Assert.Empty(loader.errors);
-        Assert.Equal(2, found.Count);
+        Assert.Equal(2, Extract(files, columns, new ConditionGroup()).Count);
     }
 
     [Fact]
