@@ -200,7 +200,7 @@ public sealed class ConditionGroup
     /// <returns>この条項の表現</returns>
     public override string ToString()
     {
-        return this.GetSetType().ToString() + " ,QueryConditions:" + this.GetChildren().Count + " ,QuerySets:" + this.GetConditions().Count + ", EndSin";
+        return this.GetSetType().ToString() + " ,QueryConditions:" + this.GetConditions().Count + " ,QuerySets:" + this.GetChildren().Count + ", EndSin";
     }
 
     private static SchemaNode SelectedField(QueryCondition aValue)

@@ -103,9 +103,10 @@ internal sealed class ProgressTracker
     /// <param name="args">進捗</param>
     protected void OnProgress(object sender, ProgressEventArgs args)
     {
-        if (this.progressHandler != null)
+        ProgressHandler handler = this.progressHandler;
+        if (handler != null)
         {
-            this.progressHandler.Invoke(sender, args);
+            handler.Invoke(sender, args);
         }
     }
 

@@ -160,8 +160,7 @@ public sealed partial class QueryCondition
             case XmlQueryConditionType.Contain:
                 return aData.Contains(this.GetValue());
             case XmlQueryConditionType.Like:
-                // Regex.IsMatch is unanchored, so a pattern matches anywhere in the data unless it
-                // carries its own ^ or $.
+                // Regex.IsMatch is unanchored, so a pattern matches anywhere in the data.
                 return System.Text.RegularExpressions.Regex.IsMatch(aData, this.GetPattern());
             case XmlQueryConditionType.BeginWith:
                 // StartsWith and EndsWith with a string argument compare under the current
@@ -246,10 +245,13 @@ public sealed partial class QueryCondition
         deleteValues.Add("]");
         deleteValues.Add("(");
         deleteValues.Add(")");
-        deleteValues.Add("n");
+        deleteValues.Add("*");
+        deleteValues.Add("+");
+        deleteValues.Add("?");
+        deleteValues.Add("{");
         foreach (string val in deleteValues)
         {
-            returnValue.Replace(val, @"\" + val);
+            returnValue = returnValue.Replace(val, @"\" + val);
         }
 
         // Each % becomes .*, and an end without % gets .* added. So "ab%cd" becomes ".*ab.*cd.*"

@@ -40,7 +40,11 @@ internal static class XmlExtensions
     public static void SkipToEndElement(this System.Xml.XmlReader aReader)
     {
         // Unlike Skip, this stops on the EndElement at the starting depth instead of moving past
-        // it.
+        // it. An empty element has no EndElement, so the reader stays on it.
+        if (aReader.IsEmptyElement)
+        {
+            return;
+        }
         int depth = aReader.Depth;
         while (!aReader.EOF && (aReader.Depth != depth || aReader.NodeType != XmlNodeType.EndElement))
         {

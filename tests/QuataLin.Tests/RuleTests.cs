@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using QuataLin.Service;
 using Xunit;
 
@@ -22,6 +23,9 @@ public class RuleTests
     [InlineData(XmlQueryConditionType.Contain, "b", "abc", true)]
     [InlineData(XmlQueryConditionType.Like, "a%c", "xabbcx", true)]
     [InlineData(XmlQueryConditionType.Like, "a%c", "cba", false)]
+    [InlineData(XmlQueryConditionType.Like, "a.c", "abc", false)]
+    [InlineData(XmlQueryConditionType.Like, "a+", "aa", false)]
+    [InlineData(XmlQueryConditionType.Like, "(a", "x(ab", true)]
     [InlineData(XmlQueryConditionType.BeginWith, "ab", "abc", true)]
     [InlineData(XmlQueryConditionType.EndWith, "ab", "abc", false)]
     [InlineData(XmlQueryConditionType.MatchPattern, "^a.c$", "abc", true)]
@@ -66,6 +70,21 @@ public class RuleTests
 
         List<Dictionary<int, string>> many = Enumerable.Range(0, 400).Select(i => new Dictionary<int, string>()).ToList();
         Assert.Throws<OverflowException>(() => XmlExtensions.CrossProduct(many, many.Take(300).ToList()));
+    }
+
+    [Fact]
+    public void SkipToEndElementStopsOnTheEndOfTheElementItStartsOn()
+    {
+        XmlReader reader = XmlReader.Create(new StringReader("<a><b/><c>1</c></a>"));
+        reader.MoveToContent();
+        reader.Read();
+        reader.SkipToEndElement();
+        Assert.Equal("b", reader.LocalName);
+
+        reader.Read();
+        reader.SkipToEndElement();
+        Assert.Equal(XmlNodeType.EndElement, reader.NodeType);
+        Assert.Equal("c", reader.LocalName);
     }
 
     [Fact]
