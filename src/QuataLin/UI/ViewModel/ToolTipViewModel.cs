@@ -314,14 +314,15 @@ namespace QuataLin.UI.ViewModel
         }
 
         /// <summary>
-        /// This resets only the progress values and stops the timer, so ResultsCount and
-        /// ExecutionTime keep their final values. The timer object is kept, so InitToolTip can
-        /// start it again.
+        /// This resets only the progress values and the wait for Excel and stops the timer, so
+        /// ResultsCount and ExecutionTime keep their final values. The timer object is kept, so
+        /// InitToolTip can start it again.
         /// </summary>
         public void DisposeToolTip()
         {
             CurrentFileProgress = 0;
             TotalProgress = 0;
+            IsWaiting = false;
 
             m_timer.Stop();
             m_timer.Enabled = false;

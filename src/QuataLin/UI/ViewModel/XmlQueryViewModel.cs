@@ -572,7 +572,8 @@ namespace QuataLin.UI.ViewModel
         void OnQueryStopRequested(ToolTipViewModel e)
         {
             // Each loader's cancel flag is what stops parsing. CancelAsync only sets
-            // CancellationPending, which Worker_ProcessXmlFromFile does not read.
+            // CancellationPending, which Worker_ProcessXmlFromFile reads only once the query's
+            // header is written.
             if (this._loader != null)
             {
                 this._loader.SetCancelled(true);
@@ -703,22 +704,25 @@ namespace QuataLin.UI.ViewModel
             if (handler != null)
                 handler(this, new ButtonStateChangedEventArgs(XmlQueryButtonState.QueryRunning, null));
 
-            // oExcel is dereferenced in CSV mode too, so an Excel instance with an active workbook
-            // is required before any query run.
-            this.ActiveSheet = (Microsoft.Office.Interop.Excel._Worksheet)oExcel.ActiveSheet;
-
-            FileInfo oFile = new FileInfo(oExcel.ActiveWorkbook.FullName);
-            // The larger limit applies when no file exists at the workbook's path, such as a
-            // workbook not yet saved, or when the extension is in _extendedFormatCollection. Any
-            // other extension, for example .xls, gets 65535.
-            if (!oFile.Exists || this._extendedFormatCollection.Contains(oFile.Extension.ToLower()))
+            // Only a query to Excel reads the active sheet and workbook, so a CSV file needs
+            // neither.
+            if (this._runMode == RunMode.Excel)
             {
-                this._excelLinesLimit = 1048575;
+                this.ActiveSheet = (Microsoft.Office.Interop.Excel._Worksheet)oExcel.ActiveSheet;
 
-            }
-            else
-            {
-                this._excelLinesLimit = 65535;
+                FileInfo oFile = new FileInfo(oExcel.ActiveWorkbook.FullName);
+                // The larger limit applies when no file exists at the workbook's path, such as a
+                // workbook not yet saved, or when the extension is in _extendedFormatCollection. Any
+                // other extension, for example .xls, gets 65535.
+                if (!oFile.Exists || this._extendedFormatCollection.Contains(oFile.Extension.ToLower()))
+                {
+                    this._excelLinesLimit = 1048575;
+
+                }
+                else
+                {
+                    this._excelLinesLimit = 65535;
+                }
             }
 
             this.LoadXmlFromFile(commandName);
@@ -786,6 +790,12 @@ namespace QuataLin.UI.ViewModel
                     // worker thread, so the Excel header is written from there.
                     this.PreFormatOffset();
 
+                    // A failed Excel action or a stop while the header was written ends the run.
+                    if (this._bgWorker.CancellationPending)
+                    {
+                        break;
+                    }
+
                     List<FileInfo> fileList2 = FilesListViewModel.FilesList.Where(fvm => fvm.IsRequested).Select(f => f.File).ToList();
                     List<SchemaNode> queryElementList = this.QueryNodesViewModel.QueryNodes.Select(q => q.XmlStructureElement).ToList();
 
@@ -823,6 +833,15 @@ namespace QuataLin.UI.ViewModel
             }
 
             this.CurrentVisualState = "ReadyState";
+
+            // A failure on the worker thread is shown, so the run does not end as if it succeeded.
+            if (e.Error != null)
+            {
+                System.Windows.Forms.MessageBox.Show(e.Error.Message
+                    , "Execution Error!"
+                    , System.Windows.Forms.MessageBoxButtons.OK
+                    , System.Windows.Forms.MessageBoxIcon.Hand);
+            }
 
             if (_runMode == RunMode.Load)
             {
@@ -913,8 +932,9 @@ namespace QuataLin.UI.ViewModel
         private void HandleQueryResults()
         {
             // Only the first issue is looked at, and it is shown only when it is an Error;
-            // warnings produce no message here.
-            if (_xmlParser.errors.Count > 0)
+            // warnings produce no message here. A run that failed before the parser was made has
+            // none.
+            if (_xmlParser != null && _xmlParser.errors.Count > 0)
             {
                 SchemaIssue msg = _xmlParser.errors[0];
                 switch (msg.ErrorType)
@@ -931,7 +951,7 @@ namespace QuataLin.UI.ViewModel
 
         private void HandleExtractResults()
         {
-            if (_xsdWriter.errors.Count > 0)
+            if (_xsdWriter != null && _xsdWriter.errors.Count > 0)
             {
                 SchemaIssue msg = _xsdWriter.errors[0];
                 switch (msg.ErrorType)
@@ -1178,8 +1198,8 @@ namespace QuataLin.UI.ViewModel
 
         private void ExecuteExcelAction(System.Action excelAction)
         {
-            // Once the parser is cancelled, every later Excel action is skipped silently.
-            if (this._xmlParser != null && this._xmlParser.IsCancelled()) return;
+            // Once the parser or the run is cancelled, every later Excel action is skipped silently.
+            if ((this._xmlParser != null && this._xmlParser.IsCancelled()) || this._bgWorker.CancellationPending) return;
 
             bool actionCompleted = false;
             while (!actionCompleted)
@@ -1200,7 +1220,12 @@ namespace QuataLin.UI.ViewModel
                     }
                     else
                     {
-                        this._xmlParser.SetCancelled(true);
+                        // Before the parser is made, the run is cancelled through the worker.
+                        if (this._xmlParser != null)
+                        {
+                            this._xmlParser.SetCancelled(true);
+                        }
+                        this._bgWorker.CancelAsync();
                         System.Windows.Forms.MessageBox.Show("An unspecified Excel error has occurred! Try running the operation again!"
                             , "Execution Error!"
                             , System.Windows.Forms.MessageBoxButtons.OK
@@ -1422,10 +1447,10 @@ namespace QuataLin.UI.ViewModel
         {
             Microsoft.Office.Interop.Excel.Range _excelRange_ResultCells = null;
 
-            // The check uses the PrintLine field. Going over _excelLinesLimit cancels the parser
-            // and writes nothing for this block. Example: limit 65535, PrintLine 65000 and a
-            // 1000-row block gives 66000, which is over the limit, so the run stops.
-            if (PrintLine + excelResultsArray.GetLength(0) > _excelLinesLimit)
+            // Going over _excelLinesLimit cancels the parser and writes nothing for this block.
+            // Example: limit 65535, printLine 65000 and a 1000-row block gives 66000, which is
+            // over the limit, so the run stops.
+            if (printLine + excelResultsArray.GetLength(0) > _excelLinesLimit)
             {
                 this._xmlParser.SetCancelled(true);
 

@@ -85,8 +85,8 @@ namespace QuataLin.UI.ViewModel
         public XmlStructureElementViewModel(SchemaNode xSchemaElem, bool createChildren)
             : this(xSchemaElem, null)
         {
-            // Create view model for every child
-            if (createChildren)
+            // Create view model for every child, unless a restored expansion has made them already
+            if (createChildren && !IsExpanded)
             {
                 // This runs after the chained constructor, so Children already exists here. A root
                 // built this way has a null ParentNode.
@@ -446,6 +446,14 @@ namespace QuataLin.UI.ViewModel
                 }
                 //We load from the model
                 _xSchemaElem.IsDirty = after;
+                // The old view models are dropped below, so they let go of their models first.
+                if (Children != null)
+                {
+                    foreach (XmlStructureElementViewModel child in Children)
+                    {
+                        child.ReleaseModel();
+                    }
+                }
                 if (after)
                 {
                     // Every expand builds fresh view models from a snapshot of the model's
@@ -457,6 +465,22 @@ namespace QuataLin.UI.ViewModel
                     // After a collapse Children is null, so bindings and callers must accept a
                     // null collection.
                     Children = null; // we don't need the old view models
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the ChildAdded handlers of this dropped view model and of its loaded children,
+        /// so their models no longer hold them.
+        /// </summary>
+        private void ReleaseModel()
+        {
+            _xSchemaElem.ChildAdded -= OnsdStructureStateChange;
+            if (Children != null)
+            {
+                foreach (XmlStructureElementViewModel child in Children)
+                {
+                    child.ReleaseModel();
                 }
             }
         }
@@ -501,9 +525,13 @@ namespace QuataLin.UI.ViewModel
             {
                 // Each temporary node runs the full constructor. It registers with the Mediator,
                 // subscribes to its model's ChildAdded, and loads its own children if its model is
-                // marked IsDirty.
+                // marked IsDirty. One that is not among the leaves is dropped, so it lets go.
                 var tChild = new XmlStructureElementViewModel(child, this);
                 ObservableCollection<XmlStructureElementViewModel> leaves = tChild.GetLeaves();
+                if (!leaves.Contains(tChild))
+                {
+                    tChild.ReleaseModel();
+                }
                 foreach (var leaf in leaves)
                 {
                     totalLeaves.Add(leaf);

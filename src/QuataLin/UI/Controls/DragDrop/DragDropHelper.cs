@@ -685,8 +685,8 @@ namespace QuataLin.UI.Controls.DragDrop
                 XmlQueryConditionSetViewModel dropQuery = (XmlQueryConditionSetViewModel)dropTargetAsObject;
 
                 // Only a set holding exactly one child that is a condition can go from the
-                // conditions tree into the select nodes list.
-                return (dropQuery.Children.Count == 1 && dropQuery.Children[0] is XmlQueryConditionViewModel);
+                // conditions tree into the select nodes list. A drag from elsewhere carries no set.
+                return (dropQuery != null && dropQuery.Children.Count == 1 && dropQuery.Children[0] is XmlQueryConditionViewModel);
             }
 
             IEnumerable targetItemsControl = this.targetItemsControl.ItemsSource;
