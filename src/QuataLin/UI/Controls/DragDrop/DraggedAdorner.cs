@@ -25,7 +25,7 @@ namespace QuataLin.UI.Controls.DragDrop
       this.contentPresenter.ContentTemplate = dragDropTemplate;
       this.contentPresenter.Opacity = 0.5;
       this.IsHitTestVisible = false;
-      this.adornerLayer.Add((Adorner) this);
+      this.adornerLayer.Add(this);
     }
 
     public void SetPosition(double left, double top)
@@ -70,7 +70,7 @@ namespace QuataLin.UI.Controls.DragDrop
     /// </summary>
     public void Detach()
     {
-      this.adornerLayer.Remove((Adorner) this);
+      this.adornerLayer.Remove(this);
     }
   }
 }

@@ -22,7 +22,7 @@ namespace QuataLin.UI.Controls.DragDrop
     static InsertionAdorner()
     {
       myPen = new Pen();
-      myPen.Brush = (Brush) Brushes.Gray;
+      myPen.Brush = Brushes.Gray;
       myPen.Thickness = 2.0;
       InsertionAdorner.myPen.Freeze();
       // The triangle's tip is at (5,0) and its base runs from (0,-5) to (0,5), so at 0 degrees it
@@ -33,8 +33,8 @@ namespace QuataLin.UI.Controls.DragDrop
       lineSegment2.Freeze();
       PathFigure pathFigure = new PathFigure();
           pathFigure.StartPoint = new Point(5.0, 0.0);
-      pathFigure.Segments.Add((PathSegment) lineSegment1);
-      pathFigure.Segments.Add((PathSegment) lineSegment2);
+      pathFigure.Segments.Add(lineSegment1);
+      pathFigure.Segments.Add(lineSegment2);
       pathFigure.Freeze();
       InsertionAdorner.triangle = new PathGeometry();
       InsertionAdorner.triangle.Figures.Add(pathFigure);
@@ -54,7 +54,7 @@ namespace QuataLin.UI.Controls.DragDrop
       // Keeps the marker from being hit-tested, so drag events under the mouse still reach the
       // item beneath it.
       this.IsHitTestVisible = false;
-      this.adornerLayer.Add((Adorner) this);
+      this.adornerLayer.Add(this);
     }
 
     public bool IsInFirstHalf
@@ -93,9 +93,9 @@ namespace QuataLin.UI.Controls.DragDrop
     {
       // The translate is pushed first so the rotation turns the triangle about the end point. Each
       // push needs a matching Pop.
-      dc.PushTransform((Transform) new TranslateTransform(point.X, point.Y));
-      dc.PushTransform((Transform) new RotateTransform(angle));
-      dc.DrawGeometry(InsertionAdorner.myPen.Brush, (Pen) null, (Geometry) InsertionAdorner.triangle);
+      dc.PushTransform(new TranslateTransform(point.X, point.Y));
+      dc.PushTransform(new RotateTransform(angle));
+      dc.DrawGeometry(InsertionAdorner.myPen.Brush, null, InsertionAdorner.triangle);
       dc.Pop();
       dc.Pop();
     }
@@ -136,7 +136,7 @@ namespace QuataLin.UI.Controls.DragDrop
     /// </summary>
     public void Detach()
     {
-      this.adornerLayer.Remove((Adorner) this);
+      this.adornerLayer.Remove(this);
     }
   }
 }

@@ -20,7 +20,7 @@ namespace QuataLin.UI.Controls.DragDrop
       ItemsControl itemsControl,
       Visual bottomMostVisual)
     {
-      FrameworkElement frameworkElement1 = (FrameworkElement) null;
+      FrameworkElement frameworkElement1 = null;
       if (itemsControl != null && bottomMostVisual != null && itemsControl.Items.Count >= 1)
       {
         DependencyObject dependencyObject = itemsControl.ItemContainerGenerator.ContainerFromIndex(0);
@@ -35,7 +35,7 @@ namespace QuataLin.UI.Controls.DragDrop
             // control generated it from its own item.
             FrameworkElement frameworkElement3 = itemsControl.ItemContainerGenerator.ContainerFromItem(frameworkElement2.DataContext) as FrameworkElement;
             if (frameworkElement2 != frameworkElement3)
-              frameworkElement1 = (FrameworkElement) null;
+              frameworkElement1 = null;
           }
         }
       }
@@ -44,8 +44,8 @@ namespace QuataLin.UI.Controls.DragDrop
 
     public static FrameworkElement FindAncestor(Type ancestorType, Visual visual)
     {
-      while (visual != null && !ancestorType.IsInstanceOfType((object) visual))
-        visual = (Visual) VisualTreeHelper.GetParent((DependencyObject) visual);
+      while (visual != null && !ancestorType.IsInstanceOfType(visual))
+        visual = (Visual) VisualTreeHelper.GetParent(visual);
       return visual as FrameworkElement;
     }
 
@@ -63,14 +63,14 @@ namespace QuataLin.UI.Controls.DragDrop
       {
         if (visual is TreeViewItem || visual is TreeView)
           return visual as ItemsControl;
-        return (ItemsControl) null;
+        return null;
       }
       int level = levelToRetrieve - 1;
       while (visual != null && (!(visual is TreeViewItem) || level > 0))
       {
         if (visual is TreeViewItem)
           --level;
-        visual = (Visual) VisualTreeHelper.GetParent((DependencyObject) visual);
+        visual = (Visual) VisualTreeHelper.GetParent(visual);
         if (visual is TreeView)
           return visual as ItemsControl;
       }
@@ -83,12 +83,12 @@ namespace QuataLin.UI.Controls.DragDrop
     /// </summary>
     public static TObject FindVisualParent<TObject>(UIElement child) where TObject : UIElement
     {
-      if ((object) child == null)
+      if (child == null)
         return default (TObject);
-      for (UIElement uiElement = child; uiElement != null; uiElement = VisualTreeHelper.GetParent((DependencyObject) uiElement) as UIElement)
+      for (UIElement uiElement = child; uiElement != null; uiElement = VisualTreeHelper.GetParent(uiElement) as UIElement)
       {
         TObject parent = uiElement as TObject;
-        if ((object) parent != null)
+        if (parent != null)
           return parent;
       }
       return default (TObject);
@@ -103,7 +103,7 @@ namespace QuataLin.UI.Controls.DragDrop
       bool flag = true;
       if (itemContainer != null)
       {
-        Panel panel = VisualTreeHelper.GetParent((DependencyObject) itemContainer) as Panel;
+        Panel panel = VisualTreeHelper.GetParent(itemContainer) as Panel;
 
         StackPanel stackPanel = panel as StackPanel;
         if (stackPanel != null)
@@ -145,13 +145,13 @@ namespace QuataLin.UI.Controls.DragDrop
           if (itemsControl is TreeView)
           {
             ConditionsViewModel conditions = (ConditionsViewModel) itemsControl.DataContext;
-            conditions.AddCondition(new XmlQueryConditionSetViewModel((XmlQueryConditionSetViewModel) null, (XmlStructureElementViewModel) itemToInsert));
+            conditions.AddCondition(new XmlQueryConditionSetViewModel(null, (XmlStructureElementViewModel) itemToInsert));
           }
           else
           {
             XmlQueryConditionSetViewModel targetConditionSet = (XmlQueryConditionSetViewModel) itemsControl.DataContext;
             if (itemToInsert is XmlStructureElementViewModel)
-              targetConditionSet.AddCondition((TreeConditionViewModel) new XmlQueryConditionSetViewModel((XmlQueryConditionSetViewModel) null, (XmlStructureElementViewModel) itemToInsert), insertionIndex);
+              targetConditionSet.AddCondition(new XmlQueryConditionSetViewModel(null, (XmlStructureElementViewModel) itemToInsert), insertionIndex);
             else if (itemToInsert is TreeConditionViewModel)
             {
               targetConditionSet.AddCondition((TreeConditionViewModel) itemToInsert, insertionIndex);
@@ -177,10 +177,10 @@ namespace QuataLin.UI.Controls.DragDrop
           {
             Type type = itemsSource.GetType();
             Type listInterface = type.GetInterface("System.Collections.Generic.IList`1");
-            if (listInterface != (Type) null)
+            if (listInterface != null)
             {
               MethodInfo insertMethod = type.GetMethod("Insert");
-              insertMethod.Invoke((object) itemsSource, new object[2]{ (object) insertionIndex, itemToInsert });
+              insertMethod.Invoke(itemsSource, new object[2]{ insertionIndex, itemToInsert });
             }
           }
         }
@@ -217,10 +217,10 @@ namespace QuataLin.UI.Controls.DragDrop
         {
           Type type = itemsSource.GetType();
           Type listInterface = type.GetInterface("System.Collections.Generic.IList`1");
-          if (listInterface != (Type) null)
+          if (listInterface != null)
           {
             MethodInfo method = type.GetMethod("RemoveAt");
-            method.Invoke((object) itemsSource, new object[1]{ (object) index });
+            method.Invoke(itemsSource, new object[1]{ index });
           }
         }
       }
@@ -283,9 +283,9 @@ namespace QuataLin.UI.Controls.DragDrop
     {
       while (visual != null)
       {
-        if (DragDropHelper.GetIgnoreDrag((DependencyObject) visual))
+        if (DragDropHelper.GetIgnoreDrag(visual))
           return true;
-        visual = (Visual) VisualTreeHelper.GetParent((DependencyObject) visual);
+        visual = (Visual) VisualTreeHelper.GetParent(visual);
       }
       return false;
     }

@@ -14,10 +14,10 @@ namespace QuataLin.UI.Global.Converters
     {
       // Non-bool input returns UnsetValue, so the binding falls back to its default.
       if (!(value is bool))
-        return (object) DependencyProperty.UnsetValue;
+        return DependencyProperty.UnsetValue;
       if ((bool) value)
-        return (object) new GridLength(1.0, GridUnitType.Star);
-      return (object) new GridLength(0.0);
+        return new GridLength(1.0, GridUnitType.Star);
+      return new GridLength(0.0);
     }
 
     /// <summary>

@@ -13,28 +13,28 @@ namespace QuataLin.UI.Global.Converters
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
       if (value == null)
-        return (object) string.Empty;
+        return string.Empty;
       // Unboxing throws when the value is neither this enum nor its underlying integer.
       switch ((XmlQueryConditionType) value)
       {
         case XmlQueryConditionType.Equal:
-          return (object) "x-q:=";
+          return "x-q:=";
         case XmlQueryConditionType.Like:
-          return (object) "x-q~";
+          return "x-q~";
         case XmlQueryConditionType.Contain:
-          return (object) "x-q?";
+          return "x-q?";
         case XmlQueryConditionType.BeginWith:
-          return (object) "x-q^";
+          return "x-q^";
         case XmlQueryConditionType.EndWith:
-          return (object) "x-q$";
+          return "x-q$";
         case XmlQueryConditionType.MatchPattern:
-          return (object) "x-q*";
+          return "x-q*";
         case XmlQueryConditionType.InList:
-          return (object) "x-q∈";
+          return "x-q∈";
         case XmlQueryConditionType.Null:
-          return (object) "x-q∅";
+          return "x-q∅";
         default:
-          return (object) string.Empty;
+          return string.Empty;
       }
     }
 
@@ -43,7 +43,7 @@ namespace QuataLin.UI.Global.Converters
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-      return (object) string.Empty;
+      return string.Empty;
     }
   }
 }

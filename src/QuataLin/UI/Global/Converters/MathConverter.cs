@@ -36,23 +36,23 @@ namespace QuataLin.UI.Global.Converters
       {
         decimal result = this._ParseMath(parameter.ToString()).GetValue(values);
         if (targetType == typeof (decimal))
-          return (object) result;
+          return result;
         if (targetType == typeof (string))
-          return (object) result.ToString();
+          return result.ToString();
         // Casts truncate toward zero, so 7.9 becomes 7.
         if (targetType == typeof (int))
-          return (object) (int) result;
+          return (int) result;
         if (targetType == typeof (double))
-          return (object) (double) result;
+          return (double) result;
         if (targetType == typeof (long))
-          return (object) (long) result;
-        throw new ArgumentException(string.Format("Unsupported return type : {0}, Supported types : decimal, string, int, long, double.", (object) targetType.FullName));
+          return (long) result;
+        throw new ArgumentException(string.Format("Unsupported return type : {0}, Supported types : decimal, string, int, long, double.", targetType.FullName));
       }
       catch (Exception ex)
       {
         this.ProcessException(ex);
       }
-      return (object) DependencyProperty.UnsetValue;
+      return DependencyProperty.UnsetValue;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
@@ -65,7 +65,7 @@ namespace QuataLin.UI.Global.Converters
     /// </summary>
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-      return (object) this;
+      return this;
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ namespace QuataLin.UI.Global.Converters
 
     private MathConverter.IExpression _ParseMath(string parensExpression)
     {
-      MathConverter.IExpression node = (MathConverter.IExpression) null;
+      MathConverter.IExpression node = null;
       if (!this._cache.TryGetValue(parensExpression, out node))
       {
         node = new MathConverter.ExpressionParser().ParseMath(parensExpression);
@@ -152,7 +152,7 @@ namespace QuataLin.UI.Global.Converters
             this._func = (a, b) => a / b;
             break;
           default:
-            throw new ArgumentException("Internal error. Unexpected operator: " + (object) op);
+            throw new ArgumentException("Internal error. Unexpected operator: " + op);
         }
       }
 
