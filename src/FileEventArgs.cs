@@ -7,15 +7,15 @@ public sealed partial class FileEventArgs : EventArgs
     /// <summary>
     /// Each record maps a column index to a value; OnXmlProduct treats a non-empty list as a match.
     /// </summary>
-    private List<Dictionary<int, string>> products;
-    private string sql;
+    private List<Dictionary<int, string>> rows;
+    private string xml;
 
     private FileInfo file;
 
     public FileEventArgs(FileInfo file, List<Dictionary<int, string>> rows)
     {
         this.file = file;
-        this.products = rows;
+        this.rows = rows;
     }
 
     /// <summary>
@@ -23,17 +23,17 @@ public sealed partial class FileEventArgs : EventArgs
     /// </summary>
     public FileEventArgs(string xml)
     {
-        this.sql = xml;
+        this.xml = xml;
     }
 
     public List<Dictionary<int, string>> GetRows()
     {
-        return this.products;
+        return this.rows;
     }
 
     public string GetXml()
     {
-        return this.sql;
+        return this.xml;
     }
 
     public FileInfo File

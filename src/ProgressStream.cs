@@ -8,8 +8,8 @@ internal sealed partial class ProgressStream : Stream
     /// </summary>
     private Stream stream;
 
-    private long totalCounter;
-    private long totalStepSize;
+    private long lastReportedPosition;
+    private long stepSize;
 
     private EventHandler progress;
 
@@ -19,7 +19,7 @@ internal sealed partial class ProgressStream : Stream
 
         // One hundredth of the length, rounded down, so Progress fires about once per percent; a
         // 250-byte stream gives 2. Reading Length needs a seekable stream.
-        this.totalStepSize = (long)Math.Floor((double)stream.Length/100);
+        this.stepSize = (long)Math.Floor((double)stream.Length/100);
     }
 
     /// <summary>
@@ -78,10 +78,10 @@ internal sealed partial class ProgressStream : Stream
 
         // Fires only after more than one step has been read since the last event; with a step of
         // 0, every read that advances the position fires.
-        if (this.stream.Position - this.totalCounter > this.totalStepSize)
+        if (this.stream.Position - this.lastReportedPosition > this.stepSize)
         {
             // Remember where this event fired, so the next one waits another full step.
-            this.totalCounter = this.stream.Position;
+            this.lastReportedPosition = this.stream.Position;
 
             if (this.progress != null)
             {

@@ -23,7 +23,7 @@ public sealed partial class QueryCondition
     private List<string> pValues;
 
     /// <summary>正規表現保持用</summary>
-    private string pReplaceValue;
+    private string pPattern;
 
     /// <summary>要素を取得する</summary>
     /// <returns>要素</returns>
@@ -99,14 +99,14 @@ public sealed partial class QueryCondition
     /// <returns>比較値正規表現</returns>
     public string GetPattern()
     {
-        return this.pReplaceValue;
+        return this.pPattern;
     }
 
     /// <summary>比較値正規表現を格納する</summary>
     /// <param name="value">比較値正規表現</param>
     public void SetPattern(string value)
     {
-        this.pReplaceValue = value;
+        this.pPattern = value;
     }
 
     /// <summary>コンストラクタ</summary>
@@ -180,14 +180,14 @@ public sealed partial class QueryCondition
     }
 
     /// <summary>ターゲットを指し示す条項（オブジェクト・インハンスが）作成できるメソッド</summary>
-    /// <param name="aTagert">対象要素</param>
+    /// <param name="aTarget">対象要素</param>
     /// <returns>クエリ条件</returns>
-    public QueryCondition CloneWithNode(SchemaNode aTagert)
+    public QueryCondition CloneWithNode(SchemaNode aTarget)
     {
         QueryCondition xmlQueryCondition = this.Clone();
         // Place is applied to the node returned by SchemaNode.Clone, not to this instance's node
         // reference.
-        xmlQueryCondition.AttachNode(aTagert);
+        xmlQueryCondition.AttachNode(aTarget);
         return xmlQueryCondition;
     }
 
@@ -235,21 +235,21 @@ public sealed partial class QueryCondition
         string returnValue = aValue;
 
         // Escape
-        List<string> deleteValues = new List<string>();
-        deleteValues.Add(@"\");
-        deleteValues.Add("$");
-        deleteValues.Add("^");
-        deleteValues.Add(".");
-        deleteValues.Add("[");
-        deleteValues.Add("|");
-        deleteValues.Add("]");
-        deleteValues.Add("(");
-        deleteValues.Add(")");
-        deleteValues.Add("*");
-        deleteValues.Add("+");
-        deleteValues.Add("?");
-        deleteValues.Add("{");
-        foreach (string val in deleteValues)
+        List<string> escapedValues = new List<string>();
+        escapedValues.Add(@"\");
+        escapedValues.Add("$");
+        escapedValues.Add("^");
+        escapedValues.Add(".");
+        escapedValues.Add("[");
+        escapedValues.Add("|");
+        escapedValues.Add("]");
+        escapedValues.Add("(");
+        escapedValues.Add(")");
+        escapedValues.Add("*");
+        escapedValues.Add("+");
+        escapedValues.Add("?");
+        escapedValues.Add("{");
+        foreach (string val in escapedValues)
         {
             returnValue = returnValue.Replace(val, @"\" + val);
         }

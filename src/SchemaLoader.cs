@@ -11,11 +11,11 @@ internal sealed partial class SchemaLoader {
 	public delegate void ChangeHandler(object sender, EventArgs e);
 	private List<FileInfo> fileList;
 	private List<string> strList;
-	private SchemaLoader.ChangeHandler parsingStart;
+	private SchemaLoader.ChangeHandler rootChanged;
 	private ProgressTracker progress;
-	private List<SchemaIssue> warnList;
-	private SchemaNode keyValue;
-	private List<SchemaNode> pivotList;
+	private List<SchemaIssue> errors;
+	private SchemaNode rootNode;
+	private List<SchemaNode> rootNodes;
 	private bool isCanceled;
 	public SchemaLoader() {
 		this.SetErrors(new List<SchemaIssue>());
@@ -47,35 +47,35 @@ internal sealed partial class SchemaLoader {
 	}
 
 	public List<SchemaIssue> GetErrors() {
-		return this.warnList;
+		return this.errors;
 	}
 
-	public void SetErrors(List<SchemaIssue> inWarn) {
-		this.warnList = inWarn;
+	public void SetErrors(List<SchemaIssue> inErrors) {
+		this.errors = inErrors;
 	}
 
 	public SchemaNode GetRootNode() {
-		return this.keyValue;
+		return this.rootNode;
 	}
 
-	public void SetRootNode(SchemaNode inKV) {
-		this.keyValue = inKV;
+	public void SetRootNode(SchemaNode inRoot) {
+		this.rootNode = inRoot;
 	}
 
 	public List<SchemaNode> GetRootNodes() {
-		return this.pivotList;
+		return this.rootNodes;
 	}
 
-	public void SetRootNodes(List<SchemaNode> inPivot) {
-		this.pivotList = inPivot;
+	public void SetRootNodes(List<SchemaNode> inRoots) {
+		this.rootNodes = inRoots;
 	}
 
 	public bool IsCancelled() {
 		return this.isCanceled;
 	}
 
-	public void SetCancelled(bool Err) {
-		this.isCanceled = Err;
+	public void SetCancelled(bool inCancelled) {
+		this.isCanceled = inCancelled;
 	}
 
 	/// <summary>
@@ -84,11 +84,11 @@ internal sealed partial class SchemaLoader {
 	/// </summary>
 	public void AddChanged(SchemaLoader.ChangeHandler value) {
 		SchemaLoader.ChangeHandler current;
-		SchemaLoader.ChangeHandler obj = this.parsingStart;
+		SchemaLoader.ChangeHandler obj = this.rootChanged;
 		do {
 			current = obj;
 			SchemaLoader.ChangeHandler combined = (SchemaLoader.ChangeHandler)Delegate.Combine(current, value);
-			obj = Interlocked.CompareExchange<SchemaLoader.ChangeHandler>(ref this.parsingStart, combined, current);
+			obj = Interlocked.CompareExchange<SchemaLoader.ChangeHandler>(ref this.rootChanged, combined, current);
 		} while (obj != current);
 	}
 
@@ -97,11 +97,11 @@ internal sealed partial class SchemaLoader {
 	/// </summary>
 	public void RemoveChanged(SchemaLoader.ChangeHandler value) {
 		SchemaLoader.ChangeHandler current;
-		SchemaLoader.ChangeHandler obj = this.parsingStart;
+		SchemaLoader.ChangeHandler obj = this.rootChanged;
 		do {
 			current = obj;
 			SchemaLoader.ChangeHandler removed = (SchemaLoader.ChangeHandler)Delegate.Remove(current, value);
-			obj = Interlocked.CompareExchange<SchemaLoader.ChangeHandler>(ref this.parsingStart, removed, current);
+			obj = Interlocked.CompareExchange<SchemaLoader.ChangeHandler>(ref this.rootChanged, removed, current);
 		} while (obj != current);
 	}
 
@@ -157,9 +157,9 @@ internal sealed partial class SchemaLoader {
 		// Xsdスキーマを解析して、ルートノードをセット
 	}
 
-	private void MakeSchemaTree(XmlSchemaParticle particleEntry, SchemaNode getRootKeyValue) {
+	private void MakeSchemaTree(XmlSchemaParticle particleEntry, SchemaNode parent) {
 		if (particleEntry is XmlSchemaElement) {
-			this.MakeSchemaTree(particleEntry as XmlSchemaElement, getRootKeyValue);
+			this.MakeSchemaTree(particleEntry as XmlSchemaElement, parent);
 			return;
 		}
 		if (!(particleEntry is XmlSchemaGroupBase)) {
@@ -167,70 +167,70 @@ internal sealed partial class SchemaLoader {
 		}
 		XmlSchemaGroupBase typeParticle = particleEntry as XmlSchemaGroupBase;
 		foreach (XmlSchemaParticle elem in typeParticle.Items) {
-			this.MakeSchemaTree(elem, getRootKeyValue);
+			this.MakeSchemaTree(elem, parent);
 		}
 		// Xsdスキーマを解析してノードツリーを作る
 	}
 
-	private void MakeSchemaTree(XmlSchemaElement elem, SchemaNode getRootKeyValue) {
+	private void MakeSchemaTree(XmlSchemaElement elem, SchemaNode parent) {
 		XmlSchemaType schemaType = elem.ElementSchemaType;
-		SchemaNode keyValue = new SchemaNode(getRootKeyValue, elem.QualifiedName.Name, XmlStructureType.Element);
-		if (getRootKeyValue != null) {
-			getRootKeyValue.AddChild(keyValue);
+		SchemaNode node = new SchemaNode(parent, elem.QualifiedName.Name, XmlStructureType.Element);
+		if (parent != null) {
+			parent.AddChild(node);
 		} else {
-			this.GetRootNodes().Add(keyValue);
+			this.GetRootNodes().Add(node);
 		}
 		// When HasTag already reports the referenced name, the node stays in the tree but gets no
 		// children.
 		if (!elem.RefName.IsEmpty) {
-			if (keyValue.HasTag(elem.RefName.Name)) {
+			if (node.HasTag(elem.RefName.Name)) {
 				return;
 			}
-			keyValue.Tag = elem.RefName.Name;
+			node.Tag = elem.RefName.Name;
 		} else {
-			keyValue.Tag = elem.QualifiedName.Name;
+			node.Tag = elem.QualifiedName.Name;
 		}
 		XmlSchemaComplexType complexType = schemaType as XmlSchemaComplexType;
 		if (complexType != null) {
-			this.XsdTypeParser(complexType, keyValue);
+			this.XsdTypeParser(complexType, node);
 			return;
 		}
 		XmlSchemaSimpleType simpleType = schemaType as XmlSchemaSimpleType;
 		if (simpleType != null) {
-			this.XsdTypeParser(simpleType, keyValue);
+			this.XsdTypeParser(simpleType, node);
 		}
 	}
 
-	private void XsdTypeParser(XmlSchemaComplexType elemType, SchemaNode outKV) {
+	private void XsdTypeParser(XmlSchemaComplexType elemType, SchemaNode outNode) {
 		// Simple or mixed content means the element can carry text.
 		if (elemType.ContentModel is XmlSchemaSimpleContent || elemType.IsMixed) {
-			outKV.IsOptional = true;
+			outNode.IsOptional = true;
 		}
 		// When HasLabel already reports this type name, attributes and content are skipped and the
 		// node stays childless.
 		if (!elemType.QualifiedName.IsEmpty) {
-			if (outKV.HasLabel(elemType.QualifiedName.Name)) {
+			if (outNode.HasLabel(elemType.QualifiedName.Name)) {
 				return;
 			}
-			outKV.Label = elemType.QualifiedName.Name;
+			outNode.Label = elemType.QualifiedName.Name;
 		}
 		foreach (XmlSchemaAttribute info in elemType.AttributeUses.Values) {
-			SchemaNode keyValue = new SchemaNode(outKV, info.QualifiedName.Name, XmlStructureType.Attrib);
-			outKV.AddChild(keyValue);
+			SchemaNode node = new SchemaNode(outNode, info.QualifiedName.Name, XmlStructureType.Attrib);
+			outNode.AddChild(node);
 		}
 		// For empty content this particle is neither an element nor a group, so the recursion
 		// ends.
-		this.MakeSchemaTree(elemType.ContentTypeParticle, outKV);
+		this.MakeSchemaTree(elemType.ContentTypeParticle, outNode);
 		// XmlSchemaComplexTypeツリー作成
 	}
 
-	private void XsdTypeParser(XmlSchemaSimpleType elemType, SchemaNode outKV) {
-		outKV.IsOptional = true;
+	private void XsdTypeParser(XmlSchemaSimpleType elemType, SchemaNode outNode) {
+		outNode.IsOptional = true;
 		XmlSchemaSimpleTypeRestriction xss = elemType.Content as XmlSchemaSimpleTypeRestriction;
 		if (xss != null) {
 			// Only enumeration facets become allowed values; other facets are ignored, and a
 			// restriction without enumerations yields an empty list.
-			outKV.Values = Enumerable.ToList<string>(Enumerable.Select<XmlSchemaEnumerationFacet, string>(Enumerable.OfType<XmlSchemaEnumerationFacet>(xss.Facets), (XmlSchemaEnumerationFacet Elem) => Elem.Value));
+			outNode.Values = Enumerable.ToList<string>(Enumerable.Select<XmlSchemaEnumerationFacet, string>(Enumerable.OfType<XmlSchemaEnumerationFacet>(xss.Facets), (XmlSchemaEnumerationFacet Elem) => Elem.Value));
 		}
 		// XmlSchemaSimpleTypeツリー作成
 	}
@@ -255,7 +255,7 @@ internal sealed partial class SchemaLoader {
 					state.owner = this;
 					state.stream = new ProgressStream(File.OpenRead(entry.File.FullName));
 					using (state.stream) {
-						state.stream.AddHandler(new EventHandler(state.CallBackProgressReadStart));
+						state.stream.AddHandler(new EventHandler(state.ReportStreamProgress));
 						XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 						// Without this, a document with a DOCTYPE would throw.
 						xmlReaderSettings.DtdProcessing = DtdProcessing.Ignore;
@@ -315,18 +315,18 @@ internal sealed partial class SchemaLoader {
 	}
 
 	/// <summary>
-	/// Istate true keeps the current root and appends to it. IsDmy stops after the root name is
-	/// read. parsingStart fires every time the root node is replaced.
+	/// keepRoot true keeps the current root and appends to it. rootNameOnly stops after the root
+	/// name is read. rootChanged fires every time the root node is replaced.
 	/// </summary>
-	private void XmlElementRead(XmlReader inXml, bool Istate, bool IsDmy) {
+	private void XmlElementRead(XmlReader inXml, bool keepRoot, bool rootNameOnly) {
 		XmlExtensions.MoveToNextElement(inXml);
-		if (!Istate) {
+		if (!keepRoot) {
 			this.SetRootNode(new SchemaNode(inXml.LocalName, XmlStructureType.Element));
-			if (this.parsingStart != null) {
-				this.parsingStart(this, new EventArgs());
+			if (this.rootChanged != null) {
+				this.rootChanged(this, new EventArgs());
 			}
 		}
-		if (IsDmy) {
+		if (rootNameOnly) {
 			return;
 		}
 		this.XmlAttributeRead(inXml, this.GetRootNode());
@@ -337,20 +337,20 @@ internal sealed partial class SchemaLoader {
 		this.XmlChildRead(inXml, this.GetRootNode());
 	}
 
-	private void XmlElementRead(XmlReader inXml, SchemaNode outKV) {
-		SchemaNode keyValue = outKV.AddChild(new SchemaNode(outKV, inXml.LocalName, XmlStructureType.Element));
-		this.XmlAttributeRead(inXml, keyValue);
+	private void XmlElementRead(XmlReader inXml, SchemaNode outNode) {
+		SchemaNode node = outNode.AddChild(new SchemaNode(outNode, inXml.LocalName, XmlStructureType.Element));
+		this.XmlAttributeRead(inXml, node);
 		if (inXml.IsEmptyElement) {
 			return;
 		}
 		if (inXml.NodeType == XmlNodeType.Text) {
-			keyValue.AddValue(inXml.Value);
-			keyValue.IsOptional = true;
+			node.AddValue(inXml.Value);
+			node.IsOptional = true;
 		}
-		this.XmlChildRead(inXml, keyValue);
+		this.XmlChildRead(inXml, node);
 	}
 
-	private void XmlChildRead(XmlReader inXml, SchemaNode outKV) {
+	private void XmlChildRead(XmlReader inXml, SchemaNode outNode) {
 		// The first Read moves past the start tag. Nested elements consume their own end tags
 		// through recursion, so the loop stops at this element's EndElement.
 		inXml.Read();
@@ -360,21 +360,21 @@ internal sealed partial class SchemaLoader {
 				break;
 			}
 			if (inXml.NodeType == XmlNodeType.Text) {
-				outKV.AddValue(inXml.Value);
-				outKV.IsOptional = true;
+				outNode.AddValue(inXml.Value);
+				outNode.IsOptional = true;
 			}
 			if (inXml.NodeType == XmlNodeType.Element) {
-				this.XmlElementRead(inXml, outKV);
+				this.XmlElementRead(inXml, outNode);
 			}
 			inXml.Read();
 		}
 	}
 
-	private void XmlAttributeRead(XmlReader inXml, SchemaNode outKV) {
+	private void XmlAttributeRead(XmlReader inXml, SchemaNode outNode) {
 		while (inXml.MoveToNextAttribute()) {
-			SchemaNode keyValue = new SchemaNode(outKV, inXml.LocalName, XmlStructureType.Attrib);
-			keyValue.AddValue(inXml.Value);
-			outKV.AddChild(keyValue);
+			SchemaNode node = new SchemaNode(outNode, inXml.LocalName, XmlStructureType.Attrib);
+			node.AddValue(inXml.Value);
+			outNode.AddChild(node);
 		}
 		// Returns the reader from the last attribute to the element, so IsEmptyElement and the
 		// next Read apply to the element.
@@ -385,9 +385,9 @@ internal sealed partial class SchemaLoader {
 		this.GetErrors().Add(new SchemaIssue(SchemaErrorType.Warning, e.Message));
 	}
 
-	private bool SearchRootNode(SchemaNode outKV) {
+	private bool SearchRootNode(SchemaNode outNode) {
 		// 解析済みのSchemaツリーから、総数が最大のノードをルートノードと仮決めする。
-		return outKV.TotalCount == Enumerable.Max<SchemaNode>(this.GetRootNodes(), (SchemaNode elm) => elm.TotalCount);
+		return outNode.TotalCount == Enumerable.Max<SchemaNode>(this.GetRootNodes(), (SchemaNode elm) => elm.TotalCount);
 	}
 
 	private sealed class FileEntry {
@@ -399,7 +399,7 @@ internal sealed partial class SchemaLoader {
 		public ProgressStream stream;
 		public SchemaLoader owner;
 
-		public void CallBackProgressReadStart(object sender, EventArgs e) {
+		public void ReportStreamProgress(object sender, EventArgs e) {
 			this.owner.GetProgress().ReportProgress(this.entry.File, (int)Math.Floor((double)this.stream.Position / (double)this.stream.Length * 100));
 		}
 	}

@@ -13,7 +13,7 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
     public SchemaLoader2(List<SchemaNode> datas, ConditionGroup queryConditions)
     {
         this.rootNodes = datas;
-        this.typeInfo = queryConditions;
+        this.conditions = queryConditions;
 
         // 切り方が悪くてExceptionが出る系
         try
@@ -302,16 +302,16 @@ internal sealed partial class SchemaLoader2 : SchemaLoaderBase
         // that shifted into slot i from being skipped.
         for (int i = 0; i < aRows.Count; i++)
         {
-            if (!this.typeInfo.Evaluate(aRows[i]))
+            if (!this.conditions.Evaluate(aRows[i]))
             {
                 aRows.RemoveAt(i);
                 i--;
             }
             else
             {
-                // Keys in optionalIds are removed only after the row has passed, so conditions can
-                // still test them.
-                foreach (short? id in this.optionalIds)
+                // Keys in conditionOnlyCodes are removed only after the row has passed, so
+                // conditions can still test them.
+                foreach (short? id in this.conditionOnlyCodes)
                 {
                     aRows[i].Remove(id.Value);
                 }

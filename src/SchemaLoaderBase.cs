@@ -9,9 +9,9 @@ internal partial class SchemaLoaderBase
     protected List<FileInfo> files;
     protected List<string> xmlStrings;
     protected List<SchemaNode> rootNodes;
-    protected List<short?> optionalIds;
+    protected List<short?> conditionOnlyCodes;
 
-    protected ConditionGroup typeInfo;
+    protected ConditionGroup conditions;
     protected IndexedSchemaNode rootElement;
     protected IndexedSchemaNode currentElement;
     protected int depth;
@@ -85,7 +85,7 @@ internal partial class SchemaLoaderBase
     {
         Dictionary<string, short?> codes = new Dictionary<string, short?>();
         List<SchemaNode> coded = new List<SchemaNode>();
-        this.optionalIds = new List<short?>();
+        this.conditionOnlyCodes = new List<short?>();
         for (int i = 0; i < nodes.Count; i++)
         {
             nodes[i].OptionalCode = (short)i;
@@ -99,17 +99,17 @@ internal partial class SchemaLoaderBase
             {
                 code = (short)codes.Count;
                 codes.Add(node.Value, code);
-                this.optionalIds.Add(code);
+                this.conditionOnlyCodes.Add(code);
             }
             node.OptionalCode = code;
             coded.Add(node);
         }
 
         this.rootElement = new IndexedSchemaNode(XmlExtensions.BuildTree(coded.Select(x => x.Value).ToList()));
-        this.rootElement.ComputeMaxDepth(0);
+        this.rootElement.NumberElements(0);
         foreach (SchemaNode node in coded)
         {
-            this.rootElement.FindByName(node.Value).OptionalCode = node.OptionalCode;
+            this.rootElement.FindByValue(node.Value).OptionalCode = node.OptionalCode;
         }
 
         this.depth = this.rootElement.FindMinDepth(nodes) - 1;

@@ -495,17 +495,17 @@ internal sealed partial class IndexedSchemaNode : SchemaNode
         this.ElementChildren = new Dictionary<string, IndexedSchemaNode>();
         this.AttributeChildren = new Dictionary<string, IndexedSchemaNode>();
 
-        foreach (SchemaNode NN in xmlnode.Children.Values)
+        foreach (SchemaNode child in xmlnode.Children.Values)
         {
-            IndexedSchemaNode cc = new IndexedSchemaNode(this, NN);
-            this.NamedChildren.Add(NN.Name, cc);
+            IndexedSchemaNode indexedChild = new IndexedSchemaNode(this, child);
+            this.NamedChildren.Add(child.Name, indexedChild);
             // Every kind other than Attrib ends up in ElementChildren.
-            if (NN.Kind == XmlStructureType.Attrib)
+            if (child.Kind == XmlStructureType.Attrib)
             {
-                this.AttributeChildren.Add(NN.Name, cc);
+                this.AttributeChildren.Add(child.Name, indexedChild);
                 continue;
             }
-            this.ElementChildren.Add(NN.Name, cc);
+            this.ElementChildren.Add(child.Name, indexedChild);
         }
     }
 
@@ -602,7 +602,7 @@ internal sealed partial class IndexedSchemaNode : SchemaNode
     /// Numbers element nodes in pre-order and returns the last number used: root 0 with children A
     /// (holding A1) and B gives A=1, A1=2, B=3 and returns 3. Non-element nodes keep their Ordinal.
     /// </summary>
-    public int ComputeMaxDepth(int ordinal)
+    public int NumberElements(int ordinal)
     {
         this.Ordinal = ordinal;
         foreach (IndexedSchemaNode child in this.NamedChildren.Values)
@@ -611,7 +611,7 @@ internal sealed partial class IndexedSchemaNode : SchemaNode
             {
                 continue;
             }
-            ordinal = child.ComputeMaxDepth(ordinal + 1);
+            ordinal = child.NumberElements(ordinal + 1);
         }
         return ordinal;
     }
@@ -619,7 +619,7 @@ internal sealed partial class IndexedSchemaNode : SchemaNode
     /// <summary>
     /// Matches on Value, not Name.
     /// </summary>
-    public IndexedSchemaNode FindByName(string value)
+    public IndexedSchemaNode FindByValue(string value)
     {
         if (this.Value == value)
         {
@@ -627,7 +627,7 @@ internal sealed partial class IndexedSchemaNode : SchemaNode
         }
         foreach (IndexedSchemaNode child in this.NamedChildren.Values)
         {
-            IndexedSchemaNode found = child.FindByName(value);
+            IndexedSchemaNode found = child.FindByValue(value);
             if (found == null)
             {
                 continue;

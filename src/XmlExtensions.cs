@@ -59,7 +59,7 @@ internal static class XmlExtensions
     public static List<Dictionary<int, string>> CrossProduct(List<Dictionary<int, string>> addingItem, List<Dictionary<int, string>> mergingList)
     {
         // 返却用
-        List<Dictionary<int, string>> RetanValue = new List<Dictionary<int, string>>();
+        List<Dictionary<int, string>> result = new List<Dictionary<int, string>>();
 
         // The size check runs before any merging: 400 × 300 = 120000 rows throws, while 300 × 300
         // = 90000 is allowed.
@@ -71,15 +71,15 @@ internal static class XmlExtensions
 
         // Output pairs each addingItem row with every mergingList row in turn, and an empty input
         // gives an empty result.
-        foreach (Dictionary<int, string> striArray in addingItem)
+        foreach (Dictionary<int, string> row in addingItem)
         {
-            foreach (Dictionary<int, string> intArray in mergingList)
+            foreach (Dictionary<int, string> otherRow in mergingList)
             {
-                RetanValue.Add(MergeRows(striArray, intArray));
+                result.Add(MergeRows(row, otherRow));
             }
         }
 
-        return RetanValue;
+        return result;
     }
 
     /// <summary>カーテシアン積における結合処理</summary>
@@ -90,16 +90,16 @@ internal static class XmlExtensions
     {
         // The two rows must have disjoint keys, because a shared key makes Dictionary.Add throw
         // ArgumentException.
-        Dictionary<int, string> retanValue = new Dictionary<int, string>();
+        Dictionary<int, string> result = new Dictionary<int, string>();
         foreach (int i in dictionaryA.Keys)
         {
-            retanValue.Add(i, dictionaryA[i]);
+            result.Add(i, dictionaryA[i]);
         }
         foreach (int i in dictionaryB.Keys)
         {
-            retanValue.Add(i, dictionaryB[i]);
+            result.Add(i, dictionaryB[i]);
         }
-        return retanValue;
+        return result;
     }
 
     /// <summary>パスのリストから構造を組み立てる</summary>

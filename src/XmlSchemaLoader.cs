@@ -23,7 +23,7 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
 
             // Attribute nodes add their owning element, so elements named only through an
             // attribute still join the tree.
-            nodes.AddRange(xmlNodeList.Where(IsTextWithPending).Select(PreWhereSelectWithPending).ToList());
+            nodes.AddRange(xmlNodeList.Where(IsAttribute).Select(SelectParent).ToList());
 
             this.tableNode = XmlExtensions.SearchStructure(nodes);
 
@@ -36,11 +36,11 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
 
             this.rootNodes = new List<SchemaNode>() { this.tableNode };
 
-            this.typeInfo = conditions.ExtractByNode(this.tableNode);
+            this.conditions = conditions.ExtractByNode(this.tableNode);
 
             // Every condition must belong to this table; if extracting by the table drops any
             // condition node, the schema differs from the catalog.
-            if (conditions.CollectNodes().Count != this.typeInfo.CollectNodes().Count)
+            if (conditions.CollectNodes().Count != this.conditions.CollectNodes().Count)
             {
                 this.errors.Add(new SchemaIssue(SchemaErrorType.Error, "Table '" + this.tableNode.Name + "' contains an other schema as the catalog."));
                 return;
@@ -50,9 +50,9 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
 
             // Table conditions are checked by a second loader, which reads each record's XML and
             // answers through OnXmlProduct.
-            if (this.typeInfo.CollectNodes().Count > 0)
+            if (this.conditions.CollectNodes().Count > 0)
             {
-                this.nestedLoader = new SchemaLoader2(new List<SchemaNode>(), this.typeInfo);
+                this.nestedLoader = new SchemaLoader2(new List<SchemaNode>(), this.conditions);
                 this.nestedLoader.AddItemLoaded(new ItemLoadedHandler(this.OnXmlProduct));
             }
         }
@@ -262,12 +262,12 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
         return node;
     }
 
-    private static bool IsTextWithPending(SchemaNode node)
+    private static bool IsAttribute(SchemaNode node)
     {
         return node.Kind == XmlStructureType.Attrib;
     }
 
-    private static SchemaNode PreWhereSelectWithPending(SchemaNode node)
+    private static SchemaNode SelectParent(SchemaNode node)
     {
         return node.Parent;
     }
