@@ -42,7 +42,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource1() {
+    internal static System.Drawing.Bitmap GetHelpExtension2() {
         object obj = GetResourceManager().GetObject("HelpExtension2", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -50,7 +50,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Byte[] 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static byte[] GetBytesResource1() {
+    internal static byte[] GetTimeCellLeftImage() {
         object obj = GetResourceManager().GetObject("TimeCellLeftImage", resourceCulture);
         return ((byte[])(obj));
     }
@@ -58,7 +58,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource2() {
+    internal static System.Drawing.Bitmap GetTimeCellOnlyImage() {
         object obj = GetResourceManager().GetObject("TimeCellOnlyImage", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -66,7 +66,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Byte[] 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static byte[] GetBytesResource2() {
+    internal static byte[] GetTimeCellRightImage() {
         object obj = GetResourceManager().GetObject("TimeCellRightImage", resourceCulture);
         return ((byte[])(obj));
     }
@@ -74,7 +74,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource3() {
+    internal static System.Drawing.Bitmap GetTypeText() {
         object obj = GetResourceManager().GetObject("TypeText", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -82,7 +82,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource4() {
+    internal static System.Drawing.Bitmap GetTypeAttr() {
         object obj = GetResourceManager().GetObject("TypeAttr", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -90,7 +90,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource5() {
+    internal static System.Drawing.Bitmap GetTypeElem() {
         object obj = GetResourceManager().GetObject("TypeElem", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -98,7 +98,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource6() {
+    internal static System.Drawing.Bitmap GetTypeEmpty() {
         object obj = GetResourceManager().GetObject("TypeEmpty", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -106,7 +106,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource7() {
+    internal static System.Drawing.Bitmap GetTypeFile() {
         object obj = GetResourceManager().GetObject("TypeFile", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -114,7 +114,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource8() {
+    internal static System.Drawing.Bitmap GetTypeFolder() {
         object obj = GetResourceManager().GetObject("TypeFolder", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -122,7 +122,7 @@ internal sealed class Resources2 {
     /// <summary>
     ///   System.Drawing.Bitmap 型のローカライズされたリソースを検索します。
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmapResource9() {
+    internal static System.Drawing.Bitmap GetTypeForward() {
         object obj = GetResourceManager().GetObject("TypeForward", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }

@@ -181,7 +181,7 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
-        public void Merge1()
+        public void Merge()
         {
             this.sheet.Merged.Add(this);
         }

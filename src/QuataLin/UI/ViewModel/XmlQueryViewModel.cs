@@ -62,7 +62,7 @@ namespace QuataLin.UI.ViewModel
         private BackgroundWorker _bgWorker;
         private SchemaLoader _loader;
         private SchemaLoader2 _xmlParser;
-        private XmlSchemaLoader _xsdWriter;
+        private XmlSchemaLoader _xmlExtractor;
         private SafeResultsBuffer _bufferResults;
 
         /// <summary>
@@ -584,9 +584,9 @@ namespace QuataLin.UI.ViewModel
                 this._xmlParser.SetCancelled(true);
             }
 
-            if (this._xsdWriter != null)
+            if (this._xmlExtractor != null)
             {
-                this._xsdWriter.SetCancelled(true);
+                this._xmlExtractor.SetCancelled(true);
             }
 
             if (this._bgWorker != null)
@@ -815,10 +815,10 @@ namespace QuataLin.UI.ViewModel
                     List<FileInfo> fileList3 = FilesListViewModel.FilesList.Where(fvm => fvm.IsRequested).Select(f => f.File).ToList();
                     List<SchemaNode> queryElementList2 = this.QueryNodesViewModel.QueryNodes.Select(q => q.XmlStructureElement).ToList();
 
-                    this._xsdWriter = new XmlSchemaLoader(fileList3, queryElementList2, this.ConditionsViewModel.GetXmlConditionModel());
-                    this._xsdWriter.AddItemLoaded(new SchemaLoaderBase.ItemLoadedHandler(OnExtractResultFound));
-                    this._xsdWriter.GetProgressTracker().AddHandler(new ProgressTracker.ProgressHandler(this.OnProgressCallBack));
-                    this._xsdWriter.LoadAll();
+                    this._xmlExtractor = new XmlSchemaLoader(fileList3, queryElementList2, this.ConditionsViewModel.GetXmlConditionModel());
+                    this._xmlExtractor.AddItemLoaded(new SchemaLoaderBase.ItemLoadedHandler(OnExtractResultFound));
+                    this._xmlExtractor.GetProgressTracker().AddHandler(new ProgressTracker.ProgressHandler(this.OnProgressCallBack));
+                    this._xmlExtractor.LoadAll();
 
                     break;
             }
@@ -868,7 +868,7 @@ namespace QuataLin.UI.ViewModel
             // run before this reset. Afterwards, OnQueryStopRequested and the cancellation checks
             // find no active parser or writer.
             this._xmlParser = null;
-            this._xsdWriter = null;
+            this._xmlExtractor = null;
 
             // The print thread gets up to one second to finish its flush and is then aborted
             // either way. The field is cleared so the next run starts with no thread.
@@ -951,9 +951,9 @@ namespace QuataLin.UI.ViewModel
 
         private void HandleExtractResults()
         {
-            if (_xsdWriter != null && _xsdWriter.errors.Count > 0)
+            if (_xmlExtractor != null && _xmlExtractor.errors.Count > 0)
             {
-                SchemaIssue msg = _xsdWriter.errors[0];
+                SchemaIssue msg = _xmlExtractor.errors[0];
                 switch (msg.ErrorType)
                 {
                     case SchemaErrorType.Error:
@@ -1305,7 +1305,7 @@ namespace QuataLin.UI.ViewModel
         {
             // The matrix indices are 0-based and Excel cells are 1-based, hence the +1 on both
             // axes.
-            this.ActiveSheet.Range[this.ActiveSheet.Cells[1 + firstRow, 1 + firstColumn], this.ActiveSheet.Cells[1 + lastRow, 1 + lastColumn]].Merge1();
+            this.ActiveSheet.Range[this.ActiveSheet.Cells[1 + firstRow, 1 + firstColumn], this.ActiveSheet.Cells[1 + lastRow, 1 + lastColumn]].Merge();
         }
 
         private void OpenCsvFileToOutputResults()

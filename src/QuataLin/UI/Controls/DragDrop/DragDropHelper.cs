@@ -325,7 +325,7 @@ namespace QuataLin.UI.Controls.DragDrop
                 }
                 else
                 {
-                    System.Windows.Input.Mouse.SetCursor(new System.Windows.Input.Cursor(new MemoryStream(Resources2.GetBytesResource1())));
+                    System.Windows.Input.Mouse.SetCursor(new System.Windows.Input.Cursor(new MemoryStream(Resources2.GetTimeCellLeftImage())));
                 }
             }
             else
@@ -339,7 +339,7 @@ namespace QuataLin.UI.Controls.DragDrop
                 }
                 else
                 {
-                    System.Windows.Input.Mouse.SetCursor(new System.Windows.Input.Cursor(new MemoryStream(Resources2.GetBytesResource2())));
+                    System.Windows.Input.Mouse.SetCursor(new System.Windows.Input.Cursor(new MemoryStream(Resources2.GetTimeCellRightImage())));
                 }
             }
 
@@ -396,7 +396,7 @@ namespace QuataLin.UI.Controls.DragDrop
             if (data != null)
             {
                 this.UpdateXmlTreeItemAdornerPosition(e.GetPosition(this.xmlQueryView));
-                this.UpdateInsertionAdorder();
+                this.UpdateInsertionAdorner();
             }
 
             e.Handled = true;
@@ -789,7 +789,7 @@ namespace QuataLin.UI.Controls.DragDrop
             }
         }
 
-        private void UpdateInsertionAdorder()
+        private void UpdateInsertionAdorner()
         {
             if (this.insertionAdorner != null)
             {

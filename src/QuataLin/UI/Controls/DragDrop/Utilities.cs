@@ -20,26 +20,26 @@ namespace QuataLin.UI.Controls.DragDrop
       ItemsControl itemsControl,
       Visual bottomMostVisual)
     {
-      FrameworkElement frameworkElement1 = null;
+      FrameworkElement container = null;
       if (itemsControl != null && bottomMostVisual != null && itemsControl.Items.Count >= 1)
       {
         DependencyObject dependencyObject = itemsControl.ItemContainerGenerator.ContainerFromIndex(0);
         if (dependencyObject != null)
         {
           Type type = dependencyObject.GetType();
-          FrameworkElement frameworkElement2 = Utilities.FindAncestor(type, bottomMostVisual);
-          frameworkElement1 = frameworkElement2;
-          if (frameworkElement2 != null && frameworkElement2.DataContext != null)
+          FrameworkElement ancestor = Utilities.FindAncestor(type, bottomMostVisual);
+          container = ancestor;
+          if (ancestor != null && ancestor.DataContext != null)
           {
             // Nested controls can use the same container type. The match is kept only if this
             // control generated it from its own item.
-            FrameworkElement frameworkElement3 = itemsControl.ItemContainerGenerator.ContainerFromItem(frameworkElement2.DataContext) as FrameworkElement;
-            if (frameworkElement2 != frameworkElement3)
-              frameworkElement1 = null;
+            FrameworkElement generatedContainer = itemsControl.ItemContainerGenerator.ContainerFromItem(ancestor.DataContext) as FrameworkElement;
+            if (ancestor != generatedContainer)
+              container = null;
           }
         }
       }
-      return frameworkElement1;
+      return container;
     }
 
     public static FrameworkElement FindAncestor(Type ancestorType, Visual visual)
@@ -100,18 +100,18 @@ namespace QuataLin.UI.Controls.DragDrop
     public static bool HasVerticalOrientation(
       FrameworkElement itemContainer)
     {
-      bool flag = true;
+      bool isVertical = true;
       if (itemContainer != null)
       {
         Panel panel = VisualTreeHelper.GetParent(itemContainer) as Panel;
 
         StackPanel stackPanel = panel as StackPanel;
         if (stackPanel != null)
-          flag = stackPanel.Orientation == Orientation.Vertical;
+          isVertical = stackPanel.Orientation == Orientation.Vertical;
         else if (panel is WrapPanel)
-            flag = ((WrapPanel) panel).Orientation == Orientation.Vertical;
+            isVertical = ((WrapPanel) panel).Orientation == Orientation.Vertical;
       }
-      return flag;
+      return isVertical;
     }
 
     /// <summary>
