@@ -105,9 +105,7 @@ public sealed class ConditionGroup
             // into not-null. OptionalCode must have a value, otherwise .Value throws.
             if (condition.GetConditionType() == XmlQueryConditionType.Null)
             {
-                Dictionary<int, string> dictionary = aData;
-                short? num = condition.GetNode().OptionalCode;
-                hitCheck = (dictionary.ContainsKey(num.Value) == false) ^ condition.IsNegated();
+                hitCheck = (aData.ContainsKey(condition.GetNode().OptionalCode.Value) == false) ^ condition.IsNegated();
             }
             else if (aData.ContainsKey(condition.GetNode().OptionalCode.Value))
             {
@@ -192,7 +190,7 @@ public sealed class ConditionGroup
         }
 
         // Drops children that were emptied by flattening or left with nothing after filtering.
-        returnValue.SetChildren(Enumerable.ToList(Enumerable.Select(Enumerable.Where(returnValue.GetChildren(), _ => _.GetChildren().Count + _.GetConditions().Count > 0), _ => _)));
+        returnValue.SetChildren(Enumerable.ToList(Enumerable.Where(returnValue.GetChildren(), _ => _.GetChildren().Count + _.GetConditions().Count > 0)));
         return returnValue;
     }
 

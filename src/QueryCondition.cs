@@ -195,17 +195,14 @@ public sealed partial class QueryCondition
     /// <returns>クエリ条件</returns>
     public QueryCondition Clone()
     {
-        SchemaNode value = this.GetNode().Clone();
-        XmlQueryConditionType queryType = this.GetConditionType();
-        return new QueryCondition(value, queryType, this.GetValue(), this.IsNegated());
+        return new QueryCondition(this.GetNode().Clone(), this.GetConditionType(), this.GetValue(), this.IsNegated());
     }
 
     /// <summary>対象要素を指定した要素の位置に配置する</summary>
     /// <param name="aTarget">配置先の要素</param>
     public void AttachNode(SchemaNode aTarget)
     {
-        SchemaNode node = this.GetNode();
-        node.Place(aTarget);
+        this.GetNode().Place(aTarget);
     }
 
     /// <summary>この条項（オブジェクト・インハンスが）作成できるメソッドの表現</summary>
@@ -217,14 +214,7 @@ public sealed partial class QueryCondition
             // Without a node the text holds only the type and the value, e.g. "Equal ,abc".
             return this.GetConditionType().ToString() + " ," + this.GetValue();
         }
-        string[] str = new string[5];
-
-        str[0] = this.GetNode().ToString();
-        str[1] = " ,";
-        str[2] = this.GetConditionType().ToString();
-        str[3] = " ,";
-        str[4] = this.GetValue();
-        return string.Concat(str);
+        return this.GetNode().ToString() + " ," + this.GetConditionType().ToString() + " ," + this.GetValue();
     }
 
     /// <summary>条件値からを正規表現で条件を指定した場合の処理を作成する</summary>

@@ -149,7 +149,7 @@ internal sealed partial class SchemaLoader {
 			// Takes the first root whose TotalCount equals the maximum, so ties go to schema
 			// element order. The count check above guarantees at least one match.
 			IEnumerable<SchemaNode> source = Enumerable.Where<SchemaNode>(this.GetRootNodes(), new Func<SchemaNode, bool>(this.SearchRootNode));
-			this.SetRootNode(Enumerable.First<SchemaNode>(Enumerable.Select<SchemaNode, SchemaNode>(source, (SchemaNode Elem) => Elem)));
+			this.SetRootNode(Enumerable.First<SchemaNode>(source));
 			return;
 		}
 		// With no global elements, the root node is left unchanged.

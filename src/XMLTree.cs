@@ -330,9 +330,7 @@ public partial class SchemaNode
     public bool HasAncestor(SchemaNode node)
     {
         // The node itself counts as its own ancestor.
-        SchemaNode one = this;
-        SchemaNode anotherOne = node;
-        if (one == anotherOne)
+        if (this == node)
         {
             return true;
         }
@@ -348,9 +346,7 @@ public partial class SchemaNode
     /// </summary>
     public bool HasLabel(string label)
     {
-        string one = this.Label;
-        string anotherOne = label;
-        if (one == anotherOne)
+        if (this.Label == label)
         {
             return true;
         }
@@ -363,9 +359,7 @@ public partial class SchemaNode
 
     public bool HasTag(string tag)
     {
-        string one = this.Tag;
-        string anotherOne = tag;
-        if (one == anotherOne)
+        if (this.Tag == tag)
         {
             return true;
         }
@@ -424,8 +418,7 @@ public partial class SchemaNode
     /// </summary>
     public void Place(SchemaNode node)
     {
-        SchemaNode n = node;
-        if (n.Parent == null)
+        if (node.Parent == null)
         {
             return;
         }

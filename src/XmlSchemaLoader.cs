@@ -19,7 +19,7 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
     {
         try
         {
-            List<SchemaNode> nodes = xmlNodeList.Where(IsElement).Select(PreWhereSelect).ToList();
+            List<SchemaNode> nodes = xmlNodeList.Where(IsElement).ToList();
 
             // Attribute nodes add their owning element, so elements named only through an
             // attribute still join the tree.
@@ -255,11 +255,6 @@ internal sealed class XmlSchemaLoader : SchemaLoaderBase
     private static bool IsElement(SchemaNode node)
     {
         return node.Kind == XmlStructureType.Element;
-    }
-
-    private static SchemaNode PreWhereSelect(SchemaNode node)
-    {
-        return node;
     }
 
     private static bool IsAttribute(SchemaNode node)

@@ -1067,12 +1067,11 @@ namespace QuataLin.UI.ViewModel
 
         public void OnExtractResultFound(object sender, FileEventArgs e)
         {
-            FileEventArgs writerEvent = e;
             // Empty fragments are skipped. Each other fragment is flushed at once, so the file
             // grows as results arrive.
-            if (writerEvent.GetXml() == string.Empty) return;
+            if (e.GetXml() == string.Empty) return;
 
-            this.textWriter.WriteLine(writerEvent.GetXml());
+            this.textWriter.WriteLine(e.GetXml());
             this.textWriter.Flush();
 
             this.ToolTipViewModel.ResultsCount += 1;
@@ -1493,12 +1492,12 @@ namespace QuataLin.UI.ViewModel
 
         private void ClearExcel()
         {
-            object pppOBJ = ActiveSheet.Cells.ClearContents();
+            ActiveSheet.Cells.ClearContents();
         }
 
         private void ClearExcelFormatting()
         {
-            object pppOBJ = ActiveSheet.Cells.ClearFormats();
+            ActiveSheet.Cells.ClearFormats();
         }
 
     }
