@@ -17,7 +17,7 @@ namespace QuataLin.UI.Controls
         List<Dictionary<int, string>> local;
         if (_data.TryGetValue(key, out local))
         {
-          local.AddRange((IEnumerable<Dictionary<int, string>>) value);
+          local.AddRange(value);
         }
         else
         {

@@ -17,7 +17,7 @@ public class ChangeAllLoadedViewModel : ViewModelBase
         }
         public ChangeAllLoadedViewModel ()
         {
-            SetChangeAllLoadedCommand(new SimpleCommand<object, bool>(SetChangeAllLoadedCommand));
+            SetChangeAllLoadedCommand(new SimpleCommand<object, bool>(OnChangeAllLoadedExecute));
         }
 
         private void SetChangeAllLoadedCommand (SimpleCommand<object, bool> value)
@@ -28,7 +28,7 @@ public class ChangeAllLoadedViewModel : ViewModelBase
         /// Broadcasts arg under "ChangeAllFilesLoad". FilesListViewModel.ChangeLoadedAll receives
         /// it and sets IsSchemaLoaded on every listed file.
         /// </summary>
-        private void SetChangeAllLoadedCommand (bool arg)
+        private void OnChangeAllLoadedExecute (bool arg)
         {
             Mediator.Instance.NotifyColleagues<bool>("ChangeAllFilesLoad", arg);
         }

@@ -17,7 +17,7 @@ public class ChangeAllRequestedViewModel : ViewModelBase
         }
         public ChangeAllRequestedViewModel ()
         {
-            SetChangeAllRequestedCommand(new SimpleCommand<object, bool>(SetChangeAllRequestedCommand));
+            SetChangeAllRequestedCommand(new SimpleCommand<object, bool>(OnChangeAllRequestedExecute));
         }
 
         private void SetChangeAllRequestedCommand (SimpleCommand<object, bool> value)
@@ -28,7 +28,7 @@ public class ChangeAllRequestedViewModel : ViewModelBase
         /// Broadcasts arg under "ChangeAllFilesRequest". FilesListViewModel.ChangeRequestedAll
         /// receives it and sets IsRequested on every listed file.
         /// </summary>
-        private void SetChangeAllRequestedCommand (bool arg)
+        private void OnChangeAllRequestedExecute (bool arg)
         {
             Mediator.Instance.NotifyColleagues<bool>("ChangeAllFilesRequest", arg);
         }

@@ -25,7 +25,7 @@ public class ConditionsViewModel : ViewModelBase, IDesignTimeAware
         {
             Mediator.Instance.Register(this);
             Condition = new ObservableCollection<TreeConditionViewModel>();
-            SetRemoveConditionCommand(new SimpleCommand<object, EventToCommandArgs>(SetRemoveConditionCommand));
+            SetRemoveConditionCommand(new SimpleCommand<object, EventToCommandArgs>(OnRemoveConditionExecute));
         }
 
         public void DesignTimeInitialization ()
@@ -85,7 +85,7 @@ public class ConditionsViewModel : ViewModelBase, IDesignTimeAware
         { 
             this.removeConditionCommand = value; 
         }
-        private void SetRemoveConditionCommand (EventToCommandArgs arg)
+        private void OnRemoveConditionExecute (EventToCommandArgs arg)
         {
             RemoveSelectedCondition(true);
         }

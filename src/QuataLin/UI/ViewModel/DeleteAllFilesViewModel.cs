@@ -17,7 +17,7 @@ public class DeleteAllFilesViewModel : ViewModelBase
         }
         public DeleteAllFilesViewModel ()
         {
-            SetDeleteAllFilesCommand(new SimpleCommand<object, object>(SetDeleteAllFilesCommand));
+            SetDeleteAllFilesCommand(new SimpleCommand<object, object>(OnDeleteAllFilesExecute));
         }
 
         private void SetDeleteAllFilesCommand (SimpleCommand<object, object> value)
@@ -28,7 +28,7 @@ public class DeleteAllFilesViewModel : ViewModelBase
         /// The argument is ignored. FilesListViewModel.DeleteFiles receives the true value,
         /// replaces the list and then sends FilesDeleted.
         /// </summary>
-        private void SetDeleteAllFilesCommand (object arg)
+        private void OnDeleteAllFilesExecute (object arg)
         {
             Mediator.Instance.NotifyColleagues<bool>("DeleteAllFiles", true);
         }

@@ -38,7 +38,7 @@ public class FileViewModel : ViewModelBase
             this.formatedlength = WriteSpaceInfo(file.Length, 1);
             this.isSchemaLoaded = true;
             this.isRequested = true;
-            this.deleteFileCommand = new SimpleCommand<object, object>(SetDeleteFileCommand);
+            this.deleteFileCommand = new SimpleCommand<object, object>(OnDeleteFileExecute);
         }
 
         static FileViewModel ()
@@ -155,7 +155,7 @@ public class FileViewModel : ViewModelBase
         /// FilesListViewModel.RemoveFile receives this message and removes this instance from its
         /// list.
         /// </summary>
-        private void SetDeleteFileCommand(object param)
+        private void OnDeleteFileExecute(object param)
         {
             Mediator.Instance.NotifyColleagues<FileViewModel>("FileToDelete",this);
         }

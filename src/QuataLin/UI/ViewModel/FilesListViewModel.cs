@@ -55,7 +55,7 @@ public class FilesListViewModel : ViewModelBase
         /// The command parameter decides whether OpenFiles replaces the list (0) or appends to it
         /// (any other value).
         /// </summary>
-        private void SetOpenFileCommand (int param)
+        private void OnOpenFileExecute (int param)
         {
             OpenFiles(param);
         }
@@ -71,8 +71,8 @@ public class FilesListViewModel : ViewModelBase
         {
             Mediator.Instance.Register(this);
             FilesList = new DispatcherNotifiedObservableCollection<FileViewModel>();
-            SetOpenFileCommand(new SimpleCommand<object, int>(SetOpenFileCommand));
-            SetAddFileCommand(new SimpleCommand<object, int>(SetOpenFileCommand));
+            SetOpenFileCommand(new SimpleCommand<object, int>(OnOpenFileExecute));
+            SetAddFileCommand(new SimpleCommand<object, int>(OnOpenFileExecute));
         }
 
         private void SetAddFileCommand (SimpleCommand<object, int> value)
