@@ -16,7 +16,7 @@ namespace QuataLin.UI.ViewModel
     {
         static PropertyChangedEventArgs QueryNodesChangedEventArgs = ObservableHelper.CreateArgs<QueryNodesViewModel>(x => x.QueryNodes);
         static PropertyChangedEventArgs HasNodeChangedEventArgs = ObservableHelper.CreateArgs<QueryNodesViewModel>(x => x.HasNode);
-        static PropertyChangedEventArgs SelectedIndeChangedEventArgs = ObservableHelper.CreateArgs<QueryNodesViewModel>(x => x.SelectedIndex);
+        static PropertyChangedEventArgs SelectedIndexChangedEventArgs = ObservableHelper.CreateArgs<QueryNodesViewModel>(x => x.SelectedIndex);
 
         public QueryNodesViewModel()
         {
@@ -85,7 +85,7 @@ namespace QuataLin.UI.ViewModel
                     Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.QueryNodeSelected, true);
 
                 selectedIndex = value;
-                NotifyPropertyChanged(SelectedIndeChangedEventArgs);
+                NotifyPropertyChanged(SelectedIndexChangedEventArgs);
             }
         }
 
@@ -135,7 +135,7 @@ namespace QuataLin.UI.ViewModel
                 SelectedIndex = -1;
             }
 
-            // ClearNodes goes out only when the list has just become empty.
+            // QueryNodesDeleted goes out only when the list has just become empty.
             if (QueryNodes.Count == 0)
                 Mediator.Instance.NotifyColleaguesAsync(MediatorMessage.QueryNodesDeleted, this);
 

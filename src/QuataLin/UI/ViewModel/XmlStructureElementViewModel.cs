@@ -34,7 +34,7 @@ namespace QuataLin.UI.ViewModel
         private XmlStructureElementViewModel _ParentNode;
         private int _ChildrenCount;
         private bool _AllValues;
-        private string _ActiveStructure;
+        private string _path;
         private FrameworkElement _ElementVisual;
         /// <summary>
         /// This per-node lock is shared by the ChildAdded handler and Expanded, so an expand or
@@ -121,7 +121,7 @@ namespace QuataLin.UI.ViewModel
         /// <value>The add node leaves to query nodes command.</value>
         public SimpleCommand<Object, EventToCommandArgs> AddNodeLeavesToQueryNodesCommand { get; private set; }
         
-        #region XmlStrcuctureElement(Model)
+        #region XmlStructureElement(Model)
         /// <summary>
         /// Gets or sets the structure element model.
         /// </summary>
@@ -135,7 +135,7 @@ namespace QuataLin.UI.ViewModel
                 // null.
                 if (_xSchemaElem == null)
                 {
-                    value.ChildAdded += OnsdStructureStateChange;
+                    value.ChildAdded += OnXsdStructureStateChange;
                 }
 
                 // The model must be stored before IsExpanded is set, because Expanded reads
@@ -151,7 +151,7 @@ namespace QuataLin.UI.ViewModel
                 // Expansion state lives in the model's IsDirty flag, which Expanded writes. A view
                 // model rebuilt after its parent collapsed reopens as it was left.
                 IsExpanded = value.IsDirty;
-                HasChildren = value.Children.Count > 0; ;
+                HasChildren = value.Children.Count > 0;
                 // Path is taken from the model's Value, not built with GetXmlPath.
                 Path = value.Value;
                 // AllValues is only ever set to true, here and in the change handler, and never
@@ -168,7 +168,7 @@ namespace QuataLin.UI.ViewModel
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="System.EventArgs" /> instance containing the event data.</param>
-        private void OnsdStructureStateChange(object sender, EventArgs e)
+        private void OnXsdStructureStateChange(object sender, EventArgs e)
         {
             //Lets see if we can find something to add
             lock (_lock)
@@ -419,10 +419,10 @@ namespace QuataLin.UI.ViewModel
         /// </summary>
         /// <value>The path.</value>
         public string Path 
-        {get { return _ActiveStructure; } 
+        {get { return _path; } 
          set
             {
-            _ActiveStructure = value;
+            _path = value;
             NotifyPropertyChanged(pathChangeArgs);   
             }
         }
@@ -475,7 +475,7 @@ namespace QuataLin.UI.ViewModel
         /// </summary>
         private void ReleaseModel()
         {
-            _xSchemaElem.ChildAdded -= OnsdStructureStateChange;
+            _xSchemaElem.ChildAdded -= OnXsdStructureStateChange;
             if (Children != null)
             {
                 foreach (XmlStructureElementViewModel child in Children)
