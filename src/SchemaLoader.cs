@@ -385,9 +385,9 @@ internal sealed partial class SchemaLoader {
 		this.GetErrors().Add(new SchemaIssue(SchemaErrorType.Warning, e.Message));
 	}
 
-	private bool SearchRootNode(SchemaNode outNode) {
+	private bool SearchRootNode(SchemaNode node) {
 		// 解析済みのSchemaツリーから、総数が最大のノードをルートノードと仮決めする。
-		return outNode.TotalCount == Enumerable.Max<SchemaNode>(this.GetRootNodes(), (SchemaNode elm) => elm.TotalCount);
+		return node.TotalCount == Enumerable.Max<SchemaNode>(this.GetRootNodes(), (SchemaNode elm) => elm.TotalCount);
 	}
 
 	private sealed class FileEntry {

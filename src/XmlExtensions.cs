@@ -177,23 +177,23 @@ internal static class XmlExtensions
             return null;
         }
 
-        SchemaNode structures = aXmlStructures[0];
+        SchemaNode candidate = aXmlStructures[0];
 
-        // 展開中かのフラグ
-        for (bool isInProgress = false; isInProgress == false && structures != null; structures = structures.Parent)
+        // 全要素に共通の祖先かのフラグ
+        for (bool isCommon = false; isCommon == false && candidate != null; candidate = candidate.Parent)
         {
-            // 展開中チェック用
-            isInProgress = true;
+            // 共通チェック用
+            isCommon = true;
             // ループ内でこれをやるのあまり良くなさそうだけど・・・・
             foreach (SchemaNode structure in aXmlStructures)
             {
-                isInProgress = isInProgress && structure.HasAncestor(structures);
+                isCommon = isCommon && structure.HasAncestor(candidate);
             }
 
-            // 展開中だったら抜け出す
-            if (isInProgress)
+            // 共通だったら抜け出す
+            if (isCommon)
             {
-                return structures;
+                return candidate;
             }
         }
         return null;
